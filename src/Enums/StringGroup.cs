@@ -1,0 +1,47 @@
+using System.Text;
+namespace Melnoren.Enums;
+
+/// <summary>
+/// Flags can be combined. For example, Lowers|Numbers (5) yields 36 chars.
+/// </summary>
+[Flags]
+public enum StringGroup : byte
+{
+   Lowers = 1,
+   Uppers = 2,
+   Numbers = 4,
+   Symbols = 8
+}
+
+public static class StringGroupExtensions
+{
+   /// <summary>
+   /// Appends in a fixed order: lower, upper, digits, symbols. No flags gives an empty string.
+   /// </summary>
+   public static string GetString(this StringGroup group)
+   {
+      StringBuilder sb = new StringBuilder();
+
+      if ((group & StringGroup.Lowers) == StringGroup.Lowers)
+      {
+         sb.Append("abcdefghijklmnopqrstuvwxyz");
+      }
+
+      if ((group & StringGroup.Uppers) == StringGroup.Uppers)
+      {
+         sb.Append("ABCDEFGHIJKLMNOPQRSTUVWXYZ");
+      }
+
+      if ((group & StringGroup.Numbers) == StringGroup.Numbers)
+      {
+         sb.Append("0123456789");
+      }
+
+      if ((group & StringGroup.Symbols) == StringGroup.Symbols)
+      {
+         sb.Append("`~!@#$%^&*()-_=+[]{}\\|;:'\"<,>.?/");
+      }
+
+      return sb.ToString();
+   }
+}

@@ -1,0 +1,16 @@
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace Melnoren.Hostings
+{
+    class MelnorenHostingStartup : IHostingStartup
+    {
+        public void Configure(IWebHostBuilder builder)
+        {
+            builder.ConfigureServices((context, services) =>
+            {
+                MelnorenUtils.ConfigureMelnoren(services, context.Configuration);
+            });
+        }
+    }
+}

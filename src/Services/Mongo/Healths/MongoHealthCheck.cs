@@ -1,0 +1,37 @@
+using System.Threading;
+using System.Threading.Tasks;
+using Microsoft.Extensions.Diagnostics.HealthChecks;
+using MongoDB.Driver;
+
+namespace Melnoren.Services.Mongo.Healths;
+
+/// <inheritdoc />
+/// <summary>
+/// Mongo health provider
+/// </summary>
+internal class MongoHealthCheck(IMongoDatabase database) : IHealthCheck
+{
+    /// <summary>
+    /// Reports health by asking the database to list its collections.
+    /// </summary>
+    private readonly IMongoDatabase _database = database;
+
+    /// <inheritdoc />
+    public async Task<HealthCheckResult> CheckHealthAsync(HealthCheckContext context, CancellationToken cancellationToken = default)
+    {
+        // Any exception, including cancellation, is reported as the registration's failure status
+        // rather than thrown.
+        try
+        {
+            using var cursor = await _database.ListCollectionNamesAsync(null, cancellationToken);
+            // FirstAsync throws on an empty cursor, so a database with no collections is reported
+            // as failing even when it is reachable.
+            await cursor.FirstAsync(cancellationToken);
+            return HealthCheckResult.Healthy();
+        }
+        catch (System.Exception e)
+        {
+            return new HealthCheckResult(context.Registration.FailureStatus, exception: e );
+        }
+    }
+}

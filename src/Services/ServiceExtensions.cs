@@ -1,0 +1,55 @@
+using System.Reflection;
+using Melnoren.Services.Abstractions;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace Melnoren.Services;
+
+internal static class ServiceExtensions
+{
+    public static void AddMelnorenServices(this IServiceCollection services)
+    {
+        // Only types defined in the entry assembly are scanned. When it is null, nothing is
+        // registered.
+        var assembly = Assembly.GetEntryAssembly();
+
+        if (assembly is null)
+            return;
+
+        var implementations
+            = assembly.DefinedTypes
+                .Where(x =>
+                    x.IsBasedOn(typeof(IBaseService<>)) &&
+                    x.IsClass &&
+                    !x.IsAbstract);
+
+        var abstractions =
+            assembly.DefinedTypes
+                .Where(x => x.IsBasedOn(typeof(IBaseService<>)) && x.IsInterface);
+
+        foreach (var implementation in implementations)
+        {
+            var exact = abstractions.Where(x => implementation.IsBasedOn(x));
+            RegisterServices(services, implementation, exact);
+        }
+    }
+
+    private static void RegisterServices(IServiceCollection services, TypeInfo implementation,
+        IEnumerable<TypeInfo> abstractions)
+    {
+        foreach (var @abstract in abstractions)
+        {
+            // Every registration has its own factory, so a class reached through two interfaces
+            // gives two separate singleton instances.
+            services.AddSingleton(@abstract, provider => ActivatorUtilities.CreateInstance(provider, implementation));
+
+            // Interfaces that the matched interface extends are registered too. An interface
+            // reached both directly and this way is added twice, and single resolution takes the
+            // last one.
+            foreach (var secondary in
+                     @abstract.ImplementedInterfaces.Where(x => x.IsBasedOn(typeof(IBaseService<>)) && x.IsInterface))
+            {
+                services.AddSingleton(secondary, provider => ActivatorUtilities.CreateInstance(provider, implementation));
+            }
+        }
+    }
+}
