@@ -16,17 +16,21 @@ using Microsoft.Extensions.Primitives;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
 using Newtonsoft.Json.Serialization;
-using Melnoren.Http;
-using Melnoren.Logging;
-using Melnoren.Swagger;
-using Melnoren.Mongo;
-using Melnoren.Postgre;
-using Melnoren.Storage;
-using Melnoren.Redis;
-using Melnoren.Kafka;
-using Melnoren.Zeebe;
-using Melnoren.Security;
-using Melnoren.Keycloak;
+using Melnoren.Https;
+using Melnoren.Logs;
+using Melnoren.Logs.Filters;
+using Melnoren.Documents.Swagger;
+using Melnoren.Services;
+using Melnoren.Services.Mongo;
+using Melnoren.Storages.S3;
+using Melnoren.Persistences.Elasticsearch;
+using Melnoren.Persistences.OpenSearch;
+using Melnoren.Persistences.Redis;
+using Melnoren.Persistences.Typesense;
+using Melnoren.Messages;
+using Melnoren.Serializations.Json;
+using Microsoft.AspNetCore.Hosting;
+using System.Reflection;
 using HealthChecks.UI.Client;
 using Microsoft.Extensions.Configuration;
 using System.Net;
@@ -47,6 +51,12 @@ namespace Melnoren
         {
             MelnorenUtils.ConfigureMelnoren(builder.Services, builder.Configuration);
         }
+
+        public static void UseMelnoren(this WebApplication app)
+        {
+            MelnorenUtils.Configure(app);
+            app.UseMelnorenSwagger();
+        }
     }
 
     static partial class MelnorenUtils
@@ -62,6 +72,67 @@ namespace Melnoren
                 Console.InputEncoding = Encoding.UTF8;
             }
             catch { }
+        }
+
+        /// <summary>
+        /// Registers everything the library offers, each part from its own configuration section.
+        /// The hosting environment is the one the web host has already put into the services.
+        /// </summary>
+        internal static void ConfigureMelnoren(IServiceCollection services, IConfiguration configuration)
+        {
+            var context = new WebHostBuilderContext
+            {
+                Configuration = configuration,
+                HostingEnvironment = (IWebHostEnvironment)services.Last(x => x.ServiceType == typeof(IWebHostEnvironment)).ImplementationInstance!
+            };
+            var entry = Assembly.GetEntryAssembly()!;
+
+            services.AddHttpContextAccessor();
+            services.AddLogging(builder => builder.ClearProviders().AddColorConsoleLogger());
+            services.AddMelnorenLogs(context);
+
+            services.UseMelnorenJson();
+            services.AddControllers(options =>
+            {
+                options.Filters.Add<MelnorenRequestFilterAttribute>();
+                options.Filters.Add<MelnorenResponseFilterAttribute>();
+                options.Filters.Add<MelnorenExceptionFilterAttribute>();
+                options.UseMelnorenJson();
+            }).AddApplicationPart(typeof(MelnorenUtils).Assembly)
+            .AddNewtonsoftJson(options => options.UseMelnorenJson())
+            .ConfigureApiBehaviorOptions(options => options.InvalidModelStateResponseFactory = _ => new BadRequestObjectResult(new MessageResponse
+            {
+                Code = BehaviorConstants.DEFAULT_VALIDATION_CODE,
+                Message = BehaviorConstants.DEFAULT_VALIDATION_MESSAGE
+            }));
+
+            services.AddCors(options => options.AddPolicy("*", policy => policy.AllowAnyOrigin().AllowAnyHeader().AllowAnyMethod()));
+            services.AddAuthentication();
+            services.AddAuthorization();
+            services.AddHealthChecks();
+
+            services.AddValidatorsFromAssembly(entry);
+            services.AddMediatR(options =>
+            {
+                options.RegisterServicesFromAssembly(entry);
+                options.NotificationPublisher = new TaskWhenAllPublisher();
+            });
+            services.ConfigureCoravel();
+            services.ConfigureSignalR(configuration);
+
+            services.UseMelnorenMongo(context);
+            services.AddMelnorenRedis(context);
+            services.AddMelnorenElasticsearch(context);
+            services.AddMelnorenOpenSearch(context);
+            services.AddMelnorenTypesense(context);
+            services.AddMelnorenS3(context);
+            services.AddMelnorenMessageKafka(context);
+            services.AddMelnorenMessageRabbit(context);
+            services.AddMelnorenMessageRedis(context);
+            services.AddMelnorenHttps(context);
+            services.AddMelnorenSwagger(context);
+            services.AddMelnorenServices();
+            services.AddMelnorenProducers();
         }
 
         static void ConfigureSignalR(this IServiceCollection services, IConfiguration configuration)

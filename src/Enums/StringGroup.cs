@@ -10,7 +10,13 @@ public enum StringGroup : byte
    Lowers = 1,
    Uppers = 2,
    Numbers = 4,
-   Symbols = 8
+   Symbols = 8,
+   /// <summary>
+   /// Each base group takes one bit so they combine. NonSymbols = 1|2|4 = 7, and All = 15.
+   /// </summary>
+   Characters = Lowers | Uppers,
+   NonSymbols = Lowers | Uppers | Numbers,
+   All = Lowers | Uppers | Numbers | Symbols
 }
 
 public static class StringGroupExtensions

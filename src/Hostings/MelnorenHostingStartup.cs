@@ -1,6 +1,8 @@
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.Extensions.DependencyInjection;
 
+[assembly: HostingStartup(typeof(Melnoren.Hostings.MelnorenHostingStartup))]
+
 namespace Melnoren.Hostings
 {
     class MelnorenHostingStartup : IHostingStartup

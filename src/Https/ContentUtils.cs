@@ -1,8 +1,6 @@
 using System.Collections.Concurrent;
 using System.Web;
-using Melnoren.Cache;
 using Melnoren.Ciphers;
-using Melnoren.Contracts.Extensions;
 using Melnoren.Https.Contents;
 using Melnoren.Https.Models;
 using Melnoren.Serializations.Json;

@@ -3,7 +3,6 @@ using Melnoren.Logs.Loggers;
 using Melnoren.Logs.Models;
 using Melnoren.Logs.Providers;
 using Melnoren.Logs.Providers.Abstractions;
-using Melnoren.Messages.Models;
 using Melnoren.Serializations.Json;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;

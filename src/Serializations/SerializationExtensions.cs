@@ -7,6 +7,8 @@ using Newtonsoft.Json;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Serialization;
 using Melnoren.Serializations.Converters;
+using TypeDateOnlyConverter = Melnoren.Serializations.Json.Converters.TypeDateOnlyConverter;
+using TypeTimeOnlyConverter = Melnoren.Serializations.Json.Converters.TypeTimeOnlyConverter;
 
 namespace Melnoren.Serializations
 {

@@ -39,9 +39,7 @@ namespace Melnoren.Documents.Swagger
                         Example = OpenApiAnyFactory.CreateFromJson($"\"{TimeOnly.FromDateTime(DateTime.Now):HH:mm:ss}\"")
                     });
 
-                    options.EnableAnnotations(
-                        enableAnnotationsForRequestBody: true,
-                        enableAnnotationsForResponseBody: true);
+                    options.EnableAnnotations();
 
                     options.ExampleFilters();
 

@@ -6,7 +6,7 @@ namespace Melnoren.Https.Contents;
 /// <summary>
 /// Sent as raw bytes; logged only as the literal "&lt;binary&gt;".
 /// </summary>
-internal class BinaryContent: ByteArrayContent, IMelnorenBinaryContent
+internal class BinaryContent: ByteArrayContent, IMelnorenContent
 {
    public HttpContent GetHttpContent() => this;
    public Task<string> GetContent() => Task.FromResult("<binary>");

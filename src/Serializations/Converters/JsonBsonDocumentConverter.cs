@@ -11,7 +11,7 @@ namespace Melnoren.Serializations.Converters
         public override bool CanRead => true;
         public override bool CanWrite => true;
 
-        public override void WriteJson(JsonWriter writer, BsonDocument? value, JsonSerializer serializer)
+        public override void WriteJson(Newtonsoft.Json.JsonWriter writer, BsonDocument? value, JsonSerializer serializer)
         {
             var settings = new JsonWriterSettings { OutputMode = JsonOutputMode.Shell };
 
@@ -19,7 +19,7 @@ namespace Melnoren.Serializations.Converters
             writer.WriteRawValue(json);
         }
 
-        public override BsonDocument? ReadJson(JsonReader reader, Type objectType, BsonDocument? existingValue, bool hasExistingValue, JsonSerializer serializer)
+        public override BsonDocument? ReadJson(Newtonsoft.Json.JsonReader reader, Type objectType, BsonDocument? existingValue, bool hasExistingValue, JsonSerializer serializer)
         {
             var json = JToken.Load(reader).ToString(Formatting.None);
             return BsonDocument.Parse(json);

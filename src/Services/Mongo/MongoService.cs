@@ -1,13 +1,8 @@
 using System.Linq.Expressions;
-using Melnoren.Caching;
 using Melnoren.Entities;
 using Melnoren.Enums;
-using Melnoren.Exceptions;
-using Melnoren.Extensions;
 using Melnoren.Models;
-using Melnoren.Serializations.Bson;
 using Melnoren.Services.Abstractions;
-using Melnoren.Services.Events;
 using Melnoren.Services.Mongo.Repositories.Abstractions;
 using MongoDB.Bson;
 using MongoDB.Driver;

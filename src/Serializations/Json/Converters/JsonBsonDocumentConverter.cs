@@ -8,7 +8,7 @@ namespace Melnoren.Serializations.Json.Converters;
 
 internal class JsonBsonDocumentConverter : JsonConverter<BsonDocument>
 {
-    public override void WriteJson(JsonWriter writer, BsonDocument? value, JsonSerializer serializer)
+    public override void WriteJson(Newtonsoft.Json.JsonWriter writer, BsonDocument? value, JsonSerializer serializer)
     {
         // Relaxed extended JSON writes plain numbers where possible and uses $-prefixed wrappers
         // only for BSON-specific types.
@@ -19,7 +19,7 @@ internal class JsonBsonDocumentConverter : JsonConverter<BsonDocument>
         writer.WriteRawValue(rawJson);
     }
 
-    public override BsonDocument? ReadJson(JsonReader reader, Type objectType, BsonDocument? existingValue, bool hasExistingValue, JsonSerializer serializer)
+    public override BsonDocument? ReadJson(Newtonsoft.Json.JsonReader reader, Type objectType, BsonDocument? existingValue, bool hasExistingValue, JsonSerializer serializer)
     {
         // Any token is parsed as a document; a top-level non-object makes BsonDocument.Parse
         // throw.

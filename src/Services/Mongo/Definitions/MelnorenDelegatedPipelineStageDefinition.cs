@@ -19,8 +19,8 @@ internal sealed class MelnorenDelegatedPipelineStageDefinition<TInput, TOutput>(
     /// Rendering is repeated on every call; the delegate receives the current serializer, registry
     /// and LINQ provider unchanged.
     /// </summary>
-    public override RenderedPipelineStageDefinition<TOutput> Render(IBsonSerializer<TInput> inputSerializer, IBsonSerializerRegistry serializerRegistry, LinqProvider linqProvider)
+    public override RenderedPipelineStageDefinition<TOutput> Render(RenderArgs<TInput> args)
     {
-        return _renderer(inputSerializer, serializerRegistry, linqProvider);
+        return _renderer(args.DocumentSerializer, args.SerializerRegistry, args.LinqProvider);
     }
 }

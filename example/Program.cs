@@ -1,0 +1,8 @@
+using Melnoren;
+
+var builder = WebApplication.CreateBuilder(args);
+builder.ConfigureMelnoren();
+
+var app = builder.Build();
+app.UseMelnoren();
+app.Run();
