@@ -95,7 +95,10 @@ function modify(doc, u, inserting) {
   }
   const { $setOnInsert, ...rest } = u;
   if (Object.keys(rest).length) applyUpdate(doc, rest);
-  if (inserting && $setOnInsert) applyUpdate(doc, { $set: $setOnInsert });
+  if (!inserting || !$setOnInsert) return;
+  const { _id, ...fields } = $setOnInsert;
+  if (_id !== undefined) doc._id = _id;
+  if (Object.keys(fields).length) applyUpdate(doc, { $set: fields });
 }
 
 function upsertOne(docs, q, u) {
@@ -199,6 +202,7 @@ const commands = {
       .filter(matches(cmd.filter));
     return cursorReply(db, "$cmd.listCollections", docs);
   },
+  listIndexes: (db, cmd) => cursorReply(db, cmd.listIndexes, indexes.get(`${db}.${cmd.listIndexes}`) || []),
   find, aggregate, findAndModify, insert, delete: deleteCmd, update: updateCmd, createIndexes,
   count: (db, cmd) => {
     let docs = collection(db, cmd.count, false).filter(matches(cmd.query));

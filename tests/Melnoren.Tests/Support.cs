@@ -32,6 +32,8 @@ public static class Stands
         ["mongo:database"] = "tests",
         ["redis:url"] = "127.0.0.1:6379",
         ["rabbit:url"] = "127.0.0.1",
+        ["rabbit:username"] = "guest",
+        ["rabbit:password"] = "guest",
         ["kafka:url"] = KafkaUrl,
         ["kafka:protocol"] = "Plaintext",
         ["s3:url"] = "http://127.0.0.1:4568",
@@ -127,6 +129,14 @@ public sealed class ExampleProcess : IDisposable
         _process.Kill(true);
         _process.WaitForExit();
     }
+}
+
+public static class LogLines
+{
+    /// <summary>
+    /// The category a tracing line carries in its message object, if any.
+    /// </summary>
+    public static string? Category(this JObject line) => (line["message"] as JObject)?["category"]?.Value<string>();
 }
 
 public sealed class ExampleFixture : IDisposable
