@@ -24,12 +24,11 @@ listening 4568 || nohup s3/node_modules/.bin/s3rver -d .s3 -a 127.0.0.1 -p 4568 
 listening 9200 || nohup node search/server.js 9200 > .logs/search.log 2>&1 &
 if ! listening 5672; then
   rabbitmq-server -detached >/dev/null 2>&1
-  sleep 2
-  rabbitmqctl await_startup >/dev/null
+  for _ in $(seq 1 60); do rabbitmqctl await_startup >/dev/null 2>&1 && break; sleep 1; done
 fi
 rabbitmqctl eval 'rabbit_amqqueue:declare(rabbit_misc:r(<<"/">>, queue, <<"product">>), true, false, [], none, <<"cli">>).' >/dev/null
 
-if ! { [ -f .kafka-url ] && listening "${KAFKA_PORT:=$(cut -d: -f2 .kafka-url)}"; }; then
+if ! { [ -f .kafka-url ] && listening "$(cut -d: -f2 .kafka-url)"; }; then
   rm -f .kafka-url
   dotnet build kafka/KafkaStandIn.csproj -v q -nologo >/dev/null
   nohup dotnet kafka/bin/Debug/net10.0/KafkaStandIn.dll "$PWD/.kafka-url" > .logs/kafka.log 2>&1 &

@@ -35,7 +35,9 @@ internal class S3StorageProvider : IStorageProvider
         {
             BucketName = _options.Bucket,
             Key = name,
-            InputStream = stream
+            InputStream = stream,
+            // Not every S3-compatible server reads aws-chunked bodies, so the payload is signed whole.
+            UseChunkEncoding = false
         });
 
         return (name, response.VersionId ?? string.Empty, _options.Url.AppendUri($"{_options.Bucket}/{name}").ToString());

@@ -23,7 +23,7 @@ public interface IMelnorenContent
    /// A null value is passed through to serialization.
    /// </summary>
    public static IMelnorenContent CreateJsonContent(object? value) => new JsonStringContent(value!);
-   public static IMelnorenContent CreateTextContent(string? value) => new JsonStringContent(value!);
+   public static IMelnorenContent CreateTextContent(string? value) => new TextStringContent(value!);
    public static IMelnorenContent CreateMaskingContent(string? value) => new MaskingStringContent(value!);
    /// <summary>
    /// The object is serialized to JSON first, and that JSON is then masked.
