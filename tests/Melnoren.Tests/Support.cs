@@ -124,10 +124,13 @@ public sealed class ExampleProcess : IDisposable
         return new JObject { ["status"] = (int)response.StatusCode, ["body"] = string.IsNullOrEmpty(answer) ? null : JToken.Parse(answer) };
     }
 
+    /// <summary>
+    /// Stops the example as a service is stopped, so its Kafka consumer leaves its group.
+    /// </summary>
     public void Dispose()
     {
-        _process.Kill(true);
-        _process.WaitForExit();
+        Process.Start("kill", $"-TERM {_process.Id}")!.WaitForExit();
+        if (!_process.WaitForExit(15000)) _process.Kill(true);
     }
 }
 
