@@ -1,8 +1,10 @@
+using System.ComponentModel;
 using Melnoren.Attributes;
 using Melnoren.Enums;
 using Melnoren.Logs.Filters;
 using Melnoren.Models;
 using Melnoren.Serializations.Json;
+using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using MongoDB.Bson;
@@ -115,5 +117,26 @@ public class RulesTests
         Assert.Equal(new DateTime(2020, 1, 2, 3, 4, 5), back.At);
         Assert.Equal(new byte[] { 3, 4 }, back.Data);
         Assert.Equal(ObjectId.Empty, back.Id);
+
+        new MvcOptions().UseMelnorenJson();
+        Assert.Equal(new DateOnly(2024, 3, 1), TypeDescriptor.GetConverter(typeof(DateOnly)).ConvertFrom("2024-03-01"));
+        Assert.Throws<FormatException>(() => TypeDescriptor.GetConverter(typeof(TimeOnly)).ConvertFrom("13:05"));
+    }
+
+    [Fact]
+    public async Task Utilities_read_missing_files_as_empty_create_nested_folders_and_run_lazy_factories_once()
+    {
+        var root = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+        Assert.Equal(string.Empty, Path.Combine(root, "none.txt").ReadAllTextIfExists());
+        Assert.Empty((await Path.Combine(root, "none.txt").ReadAllLinesAsyncIfExists())!);
+
+        new DirectoryInfo(Path.Combine(root, "a", "b")).CreateDirectory();
+        Assert.True(Directory.Exists(Path.Combine(root, "a", "b")));
+        Assert.Equal("chào"u8.ToArray(), "chào".GetStream().GetBuffers());
+
+        var calls = 0;
+        var lazy = new AsyncLazy<int>(() => Task.FromResult(++calls));
+        Assert.Equal((1, 1), (await lazy, await lazy));
+        Assert.Equal("melnoren-example", AppSettings.Get("service_name"));
     }
 }

@@ -1,4 +1,7 @@
 using Coravel.Invocable;
+using MediatR;
+using Microsoft.AspNetCore.SignalR;
+using Microsoft.AspNetCore.SignalR.StackExchangeRedis;
 using Melnoren.Logs.Providers.Abstractions;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.DependencyInjection;
@@ -82,12 +85,16 @@ public class StartTests(ExampleFixture fixture)
     }
 
     [Fact]
-    public async Task Invocables_of_loaded_assemblies_resolve_after_ConfigureMelnoren()
+    public async Task Hosting_extras_register_invocables_the_redis_backplane_and_the_mediator()
     {
-        await using var host = Stands.Host(new());
+        await using var host = Stands.Host(new() { ["redis:url"] = "127.0.0.1:6379" });
 
         Assert.NotNull(host.Services.GetService<CleanupInvocable>());
+        Assert.IsType<RedisHubLifetimeManager<Hub>>(host.Services.GetRequiredService<HubLifetimeManager<Hub>>());
+        await host.Services.GetRequiredService<IMediator>().Publish(new Ping());
     }
+
+    private record Ping : INotification;
 
     [Fact]
     public async Task Hosting_startup_registers_the_library_without_ConfigureMelnoren()
