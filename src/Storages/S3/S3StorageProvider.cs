@@ -12,16 +12,16 @@ namespace Melnoren.Storages.S3;
 internal class S3StorageProvider : IStorageProvider
 {
     private readonly S3Options _options;
-    private readonly AmazonS3Config _config;
+    private readonly AmazonS3Client _client;
 
     public S3StorageProvider(S3Options options)
     {
         _options = options;
-        _config = new AmazonS3Config
+        _client = new AmazonS3Client(_options.Access, _options.Secret, new AmazonS3Config
         {
             ServiceURL = _options.Url,
             ForcePathStyle = true
-        };
+        });
     }
 
     /// <summary>
@@ -30,8 +30,7 @@ internal class S3StorageProvider : IStorageProvider
     /// </summary>
     public async Task<(string, string, string)> UploadAsync(string name, Stream stream)
     {
-        using var client = new AmazonS3Client(_options.Access, _options.Secret, _config);
-        var response = await client.PutObjectAsync(new PutObjectRequest
+        var response = await _client.PutObjectAsync(new PutObjectRequest
         {
             BucketName = _options.Bucket,
             Key = name,
@@ -45,8 +44,7 @@ internal class S3StorageProvider : IStorageProvider
 
     public async Task<MemoryStream> DownloadAsync(string name, string version = default)
     {
-        using var client = new AmazonS3Client(_options.Access, _options.Secret, _config);
-        using var response = await client.GetObjectAsync(new GetObjectRequest
+        using var response = await _client.GetObjectAsync(new GetObjectRequest
         {
             BucketName = _options.Bucket,
             Key = name,
@@ -61,8 +59,7 @@ internal class S3StorageProvider : IStorageProvider
 
     public async Task DeleteAsync(string name, string version = default)
     {
-        using var client = new AmazonS3Client(_options.Access, _options.Secret, _config);
-        await client.DeleteObjectAsync(new DeleteObjectRequest
+        await _client.DeleteObjectAsync(new DeleteObjectRequest
         {
             BucketName = _options.Bucket,
             Key = name,
