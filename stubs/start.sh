@@ -28,12 +28,13 @@ if ! listening 5672; then
 fi
 rabbitmqctl eval 'rabbit_amqqueue:declare(rabbit_misc:r(<<"/">>, queue, <<"product">>), true, false, [], none, <<"cli">>).' >/dev/null
 
-if ! { [ -f .kafka-url ] && listening "$(cut -d: -f2 .kafka-url)"; }; then
-  rm -f .kafka-url
-  dotnet build kafka/KafkaStandIn.csproj -v q -nologo >/dev/null
-  nohup dotnet kafka/bin/Debug/net10.0/KafkaStandIn.dll "$PWD/.kafka-url" > .logs/kafka.log 2>&1 &
-  for _ in $(seq 1 60); do [ -s .kafka-url ] && break; sleep 0.5; done
-fi
+# The mock cluster is started anew each time: it keeps the consumer group members of processes that
+# have gone, and a new member then waits for their session to time out before it gets partitions.
+pkill -f KafkaStandIn.dll || true
+rm -f .kafka-url
+dotnet build kafka/KafkaStandIn.csproj -v q -nologo >/dev/null
+nohup dotnet kafka/bin/Debug/net10.0/KafkaStandIn.dll "$PWD/.kafka-url" > .logs/kafka.log 2>&1 &
+for _ in $(seq 1 60); do [ -s .kafka-url ] && break; sleep 0.5; done
 
 for port in 6379 27017 4568 9200 5672 "$(cut -d: -f2 .kafka-url)"; do wait_port "$port"; done
 echo "stand-ins up; kafka at $(cat .kafka-url)"
