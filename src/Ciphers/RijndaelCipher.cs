@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Security.Cryptography;
 using System.Text;
 
@@ -12,6 +13,12 @@ public static class RijndaelCipher
     private const int ITERATIONS = 1000;
 
     /// <summary>
+    /// Key and IV bytes per given key: the keys are the few fixed ones of the library, and deriving
+    /// them on every log line would repeat the same PBKDF2 work.
+    /// </summary>
+    private static readonly ConcurrentDictionary<string, byte[]> Derived = new();
+
+    /// <summary>
     /// Key and IV are derived from the given key and RIJNDAEL_SALT, so equal inputs give equal
     /// output. An empty value stays empty; the result is Base64.
     /// </summary>
@@ -21,8 +28,8 @@ public static class RijndaelCipher
 
         var keyBytes = MelnorenConstants.RIJNDAEL_KEY_SIZE / 8;
         var ivBytes = MelnorenConstants.RIJNDAEL_BLOCK_SIZE / 8;
-        var derived = Rfc2898DeriveBytes.Pbkdf2(key, Encoding.UTF8.GetBytes(MelnorenConstants.RIJNDAEL_SALT),
-            ITERATIONS, HashAlgorithmName.SHA256, keyBytes + ivBytes);
+        var derived = Derived.GetOrAdd(key, x => Rfc2898DeriveBytes.Pbkdf2(x, Encoding.UTF8.GetBytes(MelnorenConstants.RIJNDAEL_SALT),
+            ITERATIONS, HashAlgorithmName.SHA256, keyBytes + ivBytes));
 
         using var aes = Aes.Create();
         aes.KeySize = MelnorenConstants.RIJNDAEL_KEY_SIZE;
