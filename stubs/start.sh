@@ -19,9 +19,11 @@ listening() { (exec 3<>"/dev/tcp/127.0.0.1/$1") 2>/dev/null; }
 wait_port() { for _ in $(seq 1 120); do listening "$1" && return 0; sleep 0.5; done; echo "port $1 did not open" >&2; return 1; }
 
 listening 6379 || redis-server --daemonize yes --bind 127.0.0.1 --port 6379 --save "" --appendonly no >/dev/null
-listening 27017 || nohup node mongo/server.js 27017 > .logs/mongo.log 2>&1 &
-listening 4568 || nohup s3/node_modules/.bin/s3rver -d .s3 -a 127.0.0.1 -p 4568 --configure-bucket example > .logs/s3.log 2>&1 &
-listening 9200 || nohup node search/server.js 9200 > .logs/search.log 2>&1 &
+# Each server is itself the background job, with its output in a log, so no shell is left holding
+# the caller's output open.
+listening 27017 || { nohup node mongo/server.js 27017 > .logs/mongo.log 2>&1 & }
+listening 4568 || { nohup s3/node_modules/.bin/s3rver -d .s3 -a 127.0.0.1 -p 4568 --configure-bucket example > .logs/s3.log 2>&1 & }
+listening 9200 || { nohup node search/server.js 9200 > .logs/search.log 2>&1 & }
 if ! listening 5672; then
   rabbitmq-server -detached >/dev/null 2>&1
   for _ in $(seq 1 60); do rabbitmqctl await_startup >/dev/null 2>&1 && break; sleep 1; done
