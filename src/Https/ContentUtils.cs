@@ -63,11 +63,8 @@ public static class ContentUtils
 
     internal static HttpTracingContent GetJsonTracingContent(Dictionary<string, string> headers, object value = null)
     {
-        // Arrays go through JArray because JObject.FromObject throws for them; a null value
-        // becomes an empty object.
-        var jObject = value is Array
-            ? (JToken)JArray.FromObject(value)
-            : JObject.FromObject(value ?? new());
+        // JToken takes arrays, lists and objects alike; a null value becomes an empty object.
+        var jObject = JToken.FromObject(value ?? new());
         var json = JsonConvert.SerializeObject(jObject, JsonExtensions.GetMelnorenSerializerSettings());
         return new()
         {

@@ -100,13 +100,16 @@ public class HttpClientTests(ExampleFixture fixture) : IAsyncLifetime
                          IMelnorenContent.CreateBinaryContent([1, 2, 3])
                      })
                 await Assert.ThrowsAsync<CaughtableException>(() => client.SendAsync(content));
+            var records = await Client<CategoryClient>().GetSelectizeAsync();
 
             List<JObject> lines = [];
-            for (var i = 0; i < 50 && lines.Count < 4; i++, await Task.Delay(100))
+            for (var i = 0; i < 50 && lines.Count < 5; i++, await Task.Delay(100))
                 lines = output.ToString().Split('\n').Where(x => x.StartsWith('{')).Select(JObject.Parse).Where(x => x.Category() == "http").ToList();
 
-            Assert.Equal(4, lines.Count);
-            lines = lines.OrderBy(x => x["@timestamp"]!.Value<DateTime>()).ToList();
+            Assert.Equal(5, lines.Count);
+            var list = lines.Single(x => x["content"]!["request"]!["url"]!.Value<string>() == "http://127.0.0.1:5080/api/category");
+            Assert.Equal(records.Select(x => x.Code), list["content"]!["response"]!["content"]!["content"]!.Select(x => x["code"]!.Value<string>()));
+            lines = lines.Except([list]).OrderBy(x => x["@timestamp"]!.Value<DateTime>()).ToList();
             var bodies = lines.Select(x => x["content"]!["request"]!["content"]!["content"]!).ToList();
             Assert.Equal("Muối", bodies[0]["name"]!.Value<string>());
             Assert.Equal(200, lines[0]["content"]!["statusCode"]!.Value<int>());
