@@ -1,8 +1,9 @@
 #!/usr/bin/env bash
 # Starts every stand-in and broker the example and the tests use, on 127.0.0.1:
 #   MongoDB stand-in (stubs/mongo) :27017, Redis :6379, RabbitMQ :5672 with the "product" queue,
-#   Kafka mock cluster (stubs/kafka, address written to stubs/.kafka-url), s3rver :4568 with bucket
-#   "example", and the Elasticsearch/OpenSearch/Typesense stand-in (stubs/search) :9200.
+#   Kafka mock cluster (stubs/kafka, address written to stubs/.kafka-url, its pid to stubs/.kafka-pid),
+#   s3rver :4568 with bucket "example", and the Elasticsearch/OpenSearch/Typesense stand-in
+#   (stubs/search) :9200.
 # Installs what is missing first. Logs go to stubs/.logs.
 set -euo pipefail
 cd "$(dirname "$0")"
@@ -32,10 +33,12 @@ rabbitmqctl eval 'rabbit_amqqueue:declare(rabbit_misc:r(<<"/">>, queue, <<"produ
 
 # The mock cluster is started anew each time: it keeps the consumer group members of processes that
 # have gone, and a new member then waits for their session to time out before it gets partitions.
-pkill -f KafkaStandIn.dll || true
-rm -f .kafka-url
+# Only the one this checkout started, whose pid is kept in .kafka-pid, is stopped, if it still runs.
+if [ -s .kafka-pid ] && grep -qs KafkaStandIn.dll "/proc/$(cat .kafka-pid)/cmdline"; then kill "$(cat .kafka-pid)"; fi
+rm -f .kafka-url .kafka-pid
 dotnet build kafka/KafkaStandIn.csproj -v q -nologo >/dev/null
 nohup dotnet kafka/bin/Debug/net10.0/KafkaStandIn.dll "$PWD/.kafka-url" > .logs/kafka.log 2>&1 &
+echo $! > .kafka-pid
 for _ in $(seq 1 60); do [ -s .kafka-url ] && break; sleep 0.5; done
 
 for port in 6379 27017 4568 9200 5672 "$(cut -d: -f2 .kafka-url)"; do wait_port "$port"; done
