@@ -8,10 +8,11 @@ namespace Melnoren;
 public static class AppSettings
 {
     /// <summary>
-    /// ThreadStatic: each thread builds and caches its own configuration on first access.
+    /// Built once for the process, on first access from any thread.
     /// </summary>
-    [ThreadStatic]
     static IConfiguration? _configuration;
+
+    static readonly object _lock = new();
 
     static IConfiguration Configuration
     {
@@ -19,7 +20,7 @@ public static class AppSettings
         {
             if (_configuration is not null) return _configuration;
 
-            _configuration = new ConfigurationBuilder().UseMelnoren().Build();
+            lock (_lock) _configuration ??= new ConfigurationBuilder().UseMelnoren().Build();
             return _configuration;
         }
     }

@@ -268,9 +268,9 @@ internal static class ConvertHelpers
     }
 
     /// <summary>
-    /// Despite its name this returns a TimeOnly; it is the free-form TimeOnly parser.
+    /// The free-form TimeOnly parser.
     /// </summary>
-    internal static TimeOnly GetDateOnly(object? value, TimeOnly defaultValue = default)
+    internal static TimeOnly GetTimeOnly(object? value, TimeOnly defaultValue = default)
     {
         return value switch
         {

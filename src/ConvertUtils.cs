@@ -108,13 +108,9 @@ public static class ConvertUtils
         return ConvertHelpers.GetNullableTimeOnlyExact(value, format, defaultValue);
     }
 
-    /// <summary>
-    /// Returns TimeOnly despite the name; overload resolution picks it when defaultValue is a
-    /// TimeOnly.
-    /// </summary>
-    public static TimeOnly GetDateOnly(object? value, TimeOnly defaultValue = default)
+    public static TimeOnly GetTimeOnly(object? value, TimeOnly defaultValue = default)
     {
-        return ConvertHelpers.GetDateOnly(value, defaultValue);
+        return ConvertHelpers.GetTimeOnly(value, defaultValue);
     }
 
     public static TimeOnly? GetNullableTimeOnly(object? value, TimeOnly? defaultValue = null)

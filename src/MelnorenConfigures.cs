@@ -157,7 +157,14 @@ namespace Melnoren
 
         internal static void Configure(IApplicationBuilder app)
         {
-            app.UseCors("*").UseForwardedHeaders(new ForwardedHeadersOptions
+            // Buffering is enabled before routing, so a request body can be read again by whatever
+            // handles the endpoint.
+            app.UseCors("*").Use(async (context, next) =>
+            {
+                context.Request.EnableBuffering();
+
+                await next.Invoke();
+            }).UseForwardedHeaders(new ForwardedHeadersOptions
             {
                 ForwardedHeaders = ForwardedHeaders.XForwardedFor | ForwardedHeaders.XForwardedProto,
             }).UseStaticFiles(new StaticFileOptions
@@ -173,12 +180,7 @@ namespace Melnoren
             {
                 Predicate = _ => true,
                 ResponseWriter = UIResponseWriter.WriteHealthCheckUIResponse
-            }).UseWebSockets().Use(async (context, next) =>
-            {
-                context.Request.EnableBuffering();
-
-                await next.Invoke();
-            });
+            }).UseWebSockets();
         }
     }
 }

@@ -5,7 +5,7 @@ namespace Melnoren.Controllers
 {
     public abstract class MelnorenController : ControllerBase
     {
-        protected virtual string AUTH_USERNAME => GetPrinciple("preferred_username").Or(GetHeader("x-username"));
+        protected virtual string AUTH_USERNAME => GetPrinciple("preferred_username");
 
         protected string GetPrinciple(string name)
         {

@@ -39,7 +39,7 @@ public static class ContentUtils
         return new()
         {
             Headers = headers,
-            Content = json.EncryptRijndael("<masking-key>")
+            Content = json.EncryptRijndael(AppSettings.Get("masking_key") ?? "<masking-key>")
         };
     }
 
@@ -48,7 +48,7 @@ public static class ContentUtils
         return new()
         {
             Headers = headers,
-            Content = value.EncryptRijndael("<masking-key>")
+            Content = value.EncryptRijndael(AppSettings.Get("masking_key") ?? "<masking-key>")
         };
     }
 
@@ -133,9 +133,8 @@ public static class ContentUtils
                     var value = HttpUtility.UrlDecode(kvp.ElementAtOrDefault(1)) ?? string.Empty;
                     if (key == null || masking.Any(masking => string.Equals(masking, key, StringComparison.CurrentCultureIgnoreCase)))
                         continue;
-                    // A key that appears twice in the form throws here, because Add does not
-                    // overwrite existing entries.
-                    queries.Add(key, value);
+                    // A key that appears twice in the form keeps all its values, joined with "|".
+                    queries[key] = queries.TryGetValue(key, out var first) ? first + "|" + value : value;
                 }
 
                 return GetJsonTracingContent(headers, queries);

@@ -90,12 +90,12 @@ internal static class HttpExtensions
    internal static Uri AppendUri(this Uri? uri, string? path) => (uri?.ToString()).AppendUri(path);
 
    /// <summary>
-   /// Builds and writes the log entry inside a separately started task. Success codes log as
-   /// information, others as warning.
+   /// Builds and writes the log entry inside a separately started task, and waits until it is
+   /// written. Success codes log as information, others as warning.
    /// </summary>
    internal static async Task LogHttp(this ILogger logger, HttpRequestMessage request, HttpResponseMessage response, long duration = 0)
    {
-      _ = await Task.Factory.StartNew(async () =>
+      await await Task.Factory.StartNew(async () =>
       {
          Dictionary<string, object?> tracing = new()
          {
@@ -120,7 +120,7 @@ internal static class HttpExtensions
    internal static string GetSpanExportable(this IHttpContextAccessor accessor)
    {
       if (accessor.HttpContext?.Request is null) return string.Empty;
-      return accessor.HttpContext.Request.Headers.FirstOrDefault(x => x.Key == "x-span-export").Value.FirstOrDefault() ?? "false";
+      return accessor.HttpContext.Request.Headers.FirstOrDefault(x => x.Key.Equals("x-span-export", StringComparison.OrdinalIgnoreCase)).Value.FirstOrDefault() ?? "false";
    }
 
    /// <summary>
@@ -130,7 +130,7 @@ internal static class HttpExtensions
    internal static string GetSpanCode(this IHttpContextAccessor accessor)
    {
       if (accessor.HttpContext?.Request is null) return string.Empty;
-      return accessor.HttpContext.Request.Headers.FirstOrDefault(x => x.Key == "x-b3-spanid").Value.FirstOrDefault() ?? GetCode(accessor);
+      return accessor.HttpContext.Request.Headers.FirstOrDefault(x => x.Key.Equals("x-b3-spanid", StringComparison.OrdinalIgnoreCase)).Value.FirstOrDefault() ?? GetCode(accessor);
    }
 
    /// <summary>
@@ -139,7 +139,7 @@ internal static class HttpExtensions
    internal static string GetTraceCode(this IHttpContextAccessor accessor)
    {
       if (accessor.HttpContext?.Request is null) return string.Empty;
-      return accessor.HttpContext.Request.Headers.FirstOrDefault(x => x.Key == "x-b3-traceid").Value.FirstOrDefault() ?? GetCode(accessor);
+      return accessor.HttpContext.Request.Headers.FirstOrDefault(x => x.Key.Equals("x-b3-traceid", StringComparison.OrdinalIgnoreCase)).Value.FirstOrDefault() ?? GetCode(accessor);
    }
 
    private static string GetCorrelation(this IHttpContextAccessor accessor) => accessor?.HttpContext?.TraceIdentifier ?? string.Empty;

@@ -219,15 +219,24 @@ public abstract class MelnorenHttpClient
 
     /// <summary>
     /// Expects the error body to be JSON shaped like MessageResponse, and passes on its Code and
-    /// Message.
+    /// Message. An empty or non-JSON body raises the generic error instead.
     /// </summary>
     protected virtual async Task ThrowCaughtableError(HttpResponseMessage response, CancellationToken token = default)
     {
         var content = await response.Content.ReadAsStringAsync(token);
 
-        var m = JsonConvert.DeserializeObject<MessageResponse>(content);
+        MessageResponse m;
 
-        throw new CaughtableException(m.Code, m.Message);
+        try
+        {
+            m = JsonConvert.DeserializeObject<MessageResponse>(content);
+        }
+        catch (JsonException)
+        {
+            m = null;
+        }
+
+        throw m is null ? new CaughtableException("Có lỗi xảy ra, vui lòng liên hệ quản trị viên") : new CaughtableException(m.Code, m.Message);
     }
 
     protected virtual async Task ThrowInternalServerError(HttpResponseMessage response,

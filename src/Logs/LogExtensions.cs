@@ -95,7 +95,7 @@ internal static class LogExtensions
     {
         return new AspNetCoreRequest
         {
-            Param = request.QueryString.ToString().EncryptRijndael("REPLACE_WITH_32_CHARACTER_KEY___"),
+            Param = request.QueryString.ToString().EncryptRijndael(AppSettings.Get("masking_key") ?? "REPLACE_WITH_32_CHARACTER_KEY___"),
             Payload = JToken.Parse(JsonConvert.SerializeObject(args, JsonExtensions.GetMelnorenSerializerSettings()))
         };
     }

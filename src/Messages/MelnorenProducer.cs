@@ -69,9 +69,10 @@ public abstract class MelnorenProducer<T> where T : class
         var attrs = GetType().GetCustomAttributes<RabbitProducerAttribute>();
         if (attrs.Any())
         {
-            // A handler is resolved per send and disposed afterwards, and only when at least one
-            // attribute is present.
-            using var handler = _provider.GetRequiredService<RabbitProducerHandler>();
+            // A handler is created per send and disposed afterwards, and only when at least one
+            // attribute is present. It is made outside the container, which would otherwise keep
+            // every one until shutdown.
+            using var handler = ActivatorUtilities.CreateInstance<RabbitProducerHandler>(_provider);
             foreach (var attr in attrs)
             {
                 await handler.SendAsync(attr.Exchange, attr.Routing, value, token);
@@ -84,7 +85,7 @@ public abstract class MelnorenProducer<T> where T : class
         var attrs = GetType().GetCustomAttributes<KafkaProducerAttribute>();
         if (attrs.Any())
         {
-            using var handler = _provider.GetRequiredService<KafkaProducerHandler>();
+            using var handler = ActivatorUtilities.CreateInstance<KafkaProducerHandler>(_provider);
             foreach (var attr in attrs)
             {
                 await handler.SendAsync(attr.Topic, value, token);
@@ -97,7 +98,7 @@ public abstract class MelnorenProducer<T> where T : class
         var attrs = GetType().GetCustomAttributes<RedisProducerAttribute>();
         if (attrs.Any())
         {
-            using var handler = _provider.GetRequiredService<RedisProducerHandler>();
+            using var handler = ActivatorUtilities.CreateInstance<RedisProducerHandler>(_provider);
             foreach (var attr in attrs)
             {
                 await handler.SendAsync(attr.Queue, value, token);

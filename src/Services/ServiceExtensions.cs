@@ -36,11 +36,13 @@ internal static class ServiceExtensions
     private static void RegisterServices(IServiceCollection services, TypeInfo implementation,
         IEnumerable<TypeInfo> abstractions)
     {
+        // The class itself is the one singleton, so every interface it is reached through gives
+        // the same instance.
+        services.AddSingleton(implementation, provider => ActivatorUtilities.CreateInstance(provider, implementation));
+
         foreach (var @abstract in abstractions)
         {
-            // Every registration has its own factory, so a class reached through two interfaces
-            // gives two separate singleton instances.
-            services.AddSingleton(@abstract, provider => ActivatorUtilities.CreateInstance(provider, implementation));
+            services.AddSingleton(@abstract, provider => provider.GetRequiredService(implementation));
 
             // Interfaces that the matched interface extends are registered too. An interface
             // reached both directly and this way is added twice, and single resolution takes the
@@ -48,7 +50,7 @@ internal static class ServiceExtensions
             foreach (var secondary in
                      @abstract.ImplementedInterfaces.Where(x => x.IsBasedOn(typeof(IBaseService<>)) && x.IsInterface))
             {
-                services.AddSingleton(secondary, provider => ActivatorUtilities.CreateInstance(provider, implementation));
+                services.AddSingleton(secondary, provider => provider.GetRequiredService(implementation));
             }
         }
     }

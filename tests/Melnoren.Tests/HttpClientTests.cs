@@ -19,6 +19,8 @@ public class BodyClient(IServiceProvider provider) : MelnorenHttpClient("categor
     protected override int Retries => 0;
 
     public Task SendAsync(IMelnorenContent content) => PostAsync("create", content);
+
+    public Task FetchAsync(string url) => GetAsync(url);
 }
 
 [Collection("example")]
@@ -65,15 +67,21 @@ public class HttpClientTests(ExampleFixture fixture) : IAsyncLifetime
 
         var invalid = await Assert.ThrowsAsync<CaughtableException>(() => Client<ProductClient>().CreateAsync(new ProductAction { Name = "" }));
         Assert.Equal(("400.00", "Tên không được để trống"), (invalid.Code, invalid.Message));
+
+        // "create" takes only POST: 405 with an empty body.
+        var empty = await Assert.ThrowsAsync<CaughtableException>(() => Client<BodyClient>().FetchAsync("create"));
+        Assert.Equal("Có lỗi xảy ra, vui lòng liên hệ quản trị viên", empty.Message);
     }
 
-    [Fact]
-    public async Task Calls_made_inside_a_request_forward_its_trace_headers()
+    [Theory]
+    [InlineData("x-b3-traceid", "x-b3-spanid")]
+    [InlineData("X-B3-TraceId", "X-B3-SpanId")]
+    public async Task Calls_made_inside_a_request_forward_its_trace_headers(string traceHeader, string spanHeader)
     {
         var trace = Guid.NewGuid().ToString("N")[..16];
         var context = new DefaultHttpContext();
-        context.Request.Headers["x-b3-traceid"] = trace;
-        context.Request.Headers["x-b3-spanid"] = "0123456789abcdef";
+        context.Request.Headers[traceHeader] = trace;
+        context.Request.Headers[spanHeader] = "0123456789abcdef";
         _host.Services.GetRequiredService<IHttpContextAccessor>().HttpContext = context;
 
         await Client<CategoryClient>().GetSelectizeAsync();
@@ -96,7 +104,7 @@ public class HttpClientTests(ExampleFixture fixture) : IAsyncLifetime
             foreach (var content in new[]
                      {
                          IMelnorenContent.CreateTextContent("bí mật"),
-                         IMelnorenContent.CreateFormContent([new("user", "an"), new("password", "123")]),
+                         IMelnorenContent.CreateFormContent([new("user", "an"), new("password", "123"), new("tag", "a"), new("tag", "b")]),
                          IMelnorenContent.CreateBinaryContent([1, 2, 3])
                      })
                 await Assert.ThrowsAsync<CaughtableException>(() => client.SendAsync(content));
@@ -117,7 +125,7 @@ public class HttpClientTests(ExampleFixture fixture) : IAsyncLifetime
             Assert.All(lines, x => Assert.Equal("http://127.0.0.1:5080/api/category/create", x["content"]!["request"]!["url"]!.Value<string>()));
             Assert.NotEqual("bí mật", bodies[1].Value<string>());
             Assert.NotEmpty(Convert.FromBase64String(bodies[1].Value<string>()!));
-            Assert.Equal(new JObject { ["user"] = "an" }, bodies[2]);
+            Assert.Equal(new JObject { ["user"] = "an", ["tag"] = "a|b" }, bodies[2]);
             Assert.Equal("<binary>", bodies[3].Value<string>());
         }
         finally

@@ -4,6 +4,7 @@ using Melnoren.Messages.Rabbit.Handlers.Abstractions;
 using Melnoren.Messages.Redis.Handlers.Abstractions;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Diagnostics.HealthChecks;
+using StackExchange.Redis;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -44,6 +45,9 @@ public class MessagingTests(ExampleFixture fixture)
 
         foreach (var code in codes.Values)
             Assert.Single(await Consumed(code, 1));
+
+        var connection = host.Services.GetRequiredService<AsyncLazy<IConnectionMultiplexer>>();
+        Assert.Same(await connection, await host.Services.GetRequiredService<AsyncLazy<IConnectionMultiplexer>>());
     }
 }
 
@@ -64,6 +68,43 @@ public class BrokerDownTests
         finally
         {
             Process.Start("rabbitmqctl", "start_app")!.WaitForExit();
+        }
+    }
+
+    [Fact]
+    public async Task A_redis_that_is_down_fails_each_send_and_its_queue_is_consumed_once_it_is_up()
+    {
+        const string url = "127.0.0.1:6390,connectTimeout=1000,asyncTimeout=1000";
+        var settings = Stands.Settings();
+        settings["redis:url"] = url;
+        await using var host = Stands.Host(settings);
+        var producer = host.Services.GetRequiredService<IRedisProducerHandler>();
+        await Assert.ThrowsAnyAsync<RedisException>(() => producer.SendAsync("product", "lost"));
+
+        using var example = new ExampleProcess(5085, ("redis__url", url), ("kafka__url", "127.0.0.1:1"));
+        Assert.NotEmpty(await example.WaitForLogs(x => x["message"] is JValue { } v && v.ToString().StartsWith("RedisConsumerHandler consumer exception")));
+        Process.Start("redis-server", ["--port", "6390", "--bind", "127.0.0.1", "--save", "", "--daemonize", "yes"])!.WaitForExit();
+        try
+        {
+            var code = $"redis-{Guid.NewGuid():N}";
+            bool Consumed(JObject x) => x["message"] is JObject { } m && m["name"]?.Value<string>() == "consumer-message"
+                                        && x["content"]!["message"]!.Value<string>()!.Contains(code);
+            // Each send wakes the subscriber, once the example has subscribed again.
+            for (var i = 0; i < 40 && !example.Logs.Any(Consumed); i++, await Task.Delay(1000))
+            {
+                try
+                {
+                    await producer.SendAsync("product", new { code });
+                }
+                catch (RedisException)
+                {
+                }
+            }
+            Assert.Contains(example.Logs, Consumed);
+        }
+        finally
+        {
+            Process.Start("redis-cli", "-p 6390 shutdown nosave")!.WaitForExit();
         }
     }
 }

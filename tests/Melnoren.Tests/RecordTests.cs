@@ -1,5 +1,7 @@
 using Melnoren.Example;
+using Melnoren.Services.Mongo;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Diagnostics.HealthChecks;
 using MongoDB.Driver;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -94,6 +96,8 @@ public class ServiceCallTests
         settings["mongo:database"] = "services-" + Guid.NewGuid().ToString("N");
         await using var host = Stands.Host(settings);
         var service = ActivatorUtilities.CreateInstance<CategoryService>(host.Services);
+        // A database with no collections yet is reachable, so healthy.
+        Assert.Equal(HealthStatus.Healthy, (await host.Services.GetRequiredService<HealthCheckService>().CheckHealthAsync(x => x.Name == "mongo")).Status);
 
         await service.InsertOne(new Category { Name = "A" });
         await service.InsertMany([new Category { Name = "B" }, new Category { Name = "C", Code = "FIXED" }]);
@@ -116,5 +120,22 @@ public class ServiceCallTests
         await service.CreateIndexes();
         var indexes = await (await host.Services.GetRequiredService<IMongoDatabase>().GetCollection<Category>("Category").Indexes.ListAsync()).ToListAsync();
         Assert.Contains(indexes, x => x["name"] == "category_code_name_created");
+    }
+
+    [Fact]
+    public async Task MongoService_view_pages_skip_whole_pages_of_the_default_size_and_joins_render_alike_each_time()
+    {
+        var settings = Stands.Settings();
+        settings["mongo:database"] = "views-" + Guid.NewGuid().ToString("N");
+        await using var host = Stands.Host(settings);
+        var service = ActivatorUtilities.CreateInstance<ProductService>(host.Services);
+        await service.InsertMany(Enumerable.Range(1, 11).Select(x => new Product { Name = $"P{x:00}" }).ToList());
+        var sort = service.CreateSortExpression().Ascending(x => x.Name);
+
+        foreach (var page in new[] { await service.GetViewPagingByExpression(2, 0, x => true, sort), await service.SearchViewPagingByExpression(2, 0, "", x => true, sort) })
+            Assert.Equal((11, "P11"), (page.Count, string.Join(",", page.Models.Select(x => x.Name))));
+
+        var joined = host.Services.GetRequiredService<IMongoDatabase>().GetCollection<Product>("Product").Aggregate().As<ProductView>().Include(x => x.Category);
+        Assert.Equal(joined.ToString(), joined.ToString());
     }
 }

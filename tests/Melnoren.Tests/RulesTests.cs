@@ -1,9 +1,13 @@
 using System.ComponentModel;
+using System.Security.Claims;
 using Melnoren.Attributes;
+using Melnoren.Controllers;
 using Melnoren.Enums;
 using Melnoren.Logs.Filters;
 using Melnoren.Models;
+using Melnoren.Serializations;
 using Melnoren.Serializations.Json;
+using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
@@ -29,6 +33,8 @@ public class RulesTests
         Assert.Equal(default, ConvertUtils.GetDateTimeExact("2024-03-01 13:05:00", ""));
         Assert.Equal(new DateOnly(2024, 3, 1), ConvertUtils.GetDateOnlyExact(new DateTime(2024, 3, 1, 9, 0, 0)));
         Assert.Equal(new TimeOnly(9, 30, 0), ConvertUtils.GetTimeOnlyExact("09:30:00"));
+        Assert.Equal(new DateOnly(2024, 3, 1), ConvertUtils.GetDateOnly("2024-03-01"));
+        Assert.Equal(new TimeOnly(9, 30, 0), ConvertUtils.GetTimeOnly("9:30"));
         Assert.Equal(DayOfWeek.Friday, ConvertUtils.GetEnum<DayOfWeek>("Friday"));
         Assert.Equal(DayOfWeek.Sunday, ConvertUtils.GetEnum<DayOfWeek>("Someday"));
     }
@@ -75,6 +81,23 @@ public class RulesTests
         Assert.Throws<InvalidOperationException>(() => configuration.GetInt32("bad", 1));
     }
 
+    private class NameController : MelnorenController
+    {
+        public string Name => AUTH_USERNAME;
+    }
+
+    [Fact]
+    public void A_controller_takes_the_username_from_the_signed_in_principal_and_not_from_a_header()
+    {
+        var context = new DefaultHttpContext();
+        context.Request.Headers["x-username"] = "admin";
+        var controller = new NameController { ControllerContext = new() { HttpContext = context } };
+        Assert.Equal("", controller.Name);
+
+        context.User = new ClaimsPrincipal(new ClaimsIdentity([new Claim("preferred_username", "an")], "token"));
+        Assert.Equal("an", controller.Name);
+    }
+
     private class Account
     {
         public string Name { get; set; } = "an";
@@ -117,6 +140,11 @@ public class RulesTests
         Assert.Equal(new DateTime(2020, 1, 2, 3, 4, 5), back.At);
         Assert.Equal(new byte[] { 3, 4 }, back.Data);
         Assert.Equal(ObjectId.Empty, back.Id);
+
+        var options = new MvcNewtonsoftJsonOptions();
+        options.ApplyMelnorenJson();
+        var document = new BsonDocument { ["id"] = ObjectId.Parse("65e1f0c2a1b2c3d4e5f60718"), ["count"] = 5L };
+        Assert.Equal(5, JObject.Parse(JsonConvert.SerializeObject(document, options.SerializerSettings))["count"]!.Value<int>());
 
         new MvcOptions().UseMelnorenJson();
         Assert.Equal(new DateOnly(2024, 3, 1), TypeDescriptor.GetConverter(typeof(DateOnly)).ConvertFrom("2024-03-01"));

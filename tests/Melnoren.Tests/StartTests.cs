@@ -1,9 +1,11 @@
 using Coravel.Invocable;
 using MediatR;
+using Melnoren.Ciphers;
 using Microsoft.AspNetCore.SignalR;
 using Microsoft.AspNetCore.SignalR.StackExchangeRedis;
 using Melnoren.Logs.Providers.Abstractions;
 using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
 using Swashbuckle.AspNetCore.Swagger;
@@ -35,6 +37,11 @@ public class StartTests(ExampleFixture fixture)
             Assert.Single(lines);
             Assert.Equal("melnoren-example", lines[0]["application_name"]!.Value<string>());
         }
+
+        var upper = Guid.NewGuid().ToString("N")[..16];
+        await _example.Client.SendAsync(new HttpRequestMessage(HttpMethod.Get, "health/ping") { Headers = { { "X-B3-TraceId", upper }, { "X-B3-SpanId", "0123456789abcdef" } } });
+        var line = Assert.Single(await _example.WaitForLogs(x => x["traceId"]?.Value<string>() == upper && x.Category() == "request"));
+        Assert.Equal("0123456789abcdef", line["spanId"]!.Value<string>());
     }
 
     [Fact]
@@ -97,6 +104,24 @@ public class StartTests(ExampleFixture fixture)
     private record Ping : INotification;
 
     [Fact]
+    public async Task Request_bodies_can_be_read_again_by_the_endpoint_that_handles_them()
+    {
+        await using var host = Stands.Host(new());
+        host.MapPost("/again", async (HttpRequest request) =>
+        {
+            var first = await new StreamReader(request.Body, leaveOpen: true).ReadToEndAsync();
+            request.Body.Position = 0;
+            return first + "|" + await new StreamReader(request.Body).ReadToEndAsync();
+        });
+        host.UseMelnoren();
+        host.Urls.Add("http://127.0.0.1:5084");
+        await host.StartAsync();
+
+        var response = await new HttpClient().PostAsync("http://127.0.0.1:5084/again", new StringContent("thân"));
+        Assert.Equal("thân|thân", await response.Content.ReadAsStringAsync());
+    }
+
+    [Fact]
     public async Task Hosting_startup_registers_the_library_without_ConfigureMelnoren()
     {
         var builder = WebApplication.CreateBuilder(["--hostingStartupAssemblies=Melnoren"]);
@@ -126,5 +151,18 @@ public class DownTests
         foreach (var name in new[] { "mongo", "redis", "kafka", "s3", "elastic", "opensearch", "typesense", "ms-category" })
             Assert.Equal("Unhealthy", entries[name]!["status"]!.Value<string>());
         Assert.Equal("Healthy", entries["rabbit"]!["status"]!.Value<string>());
+    }
+}
+
+public class MaskingKeyTests
+{
+    [Fact]
+    public async Task The_masking_key_setting_is_the_key_that_logged_values_are_encrypted_with()
+    {
+        using var example = new ExampleProcess(5083, ("masking_key", "khóa riêng"), ("kafka__url", "127.0.0.1:1"));
+        await example.Client.GetAsync("health/ping?q=1");
+
+        var line = Assert.Single(await example.WaitForLogs(x => x.Category() == "request" && x["request"]!["param"]!.Value<string>() != ""));
+        Assert.Equal("?q=1".EncryptRijndael("khóa riêng"), line["request"]!["param"]!.Value<string>());
     }
 }

@@ -28,5 +28,5 @@ internal class MaskingStringContent : StringContent, IMelnorenContent
    }
 
    public HttpContent GetHttpContent() => this;
-   public Task<string> GetContent() => Task.FromResult(RijndaelCipher.EncryptRijndael(_content, "YOUR_MASKING_KEY"));
+   public Task<string> GetContent() => Task.FromResult(RijndaelCipher.EncryptRijndael(_content, AppSettings.Get("masking_key") ?? "YOUR_MASKING_KEY"));
 }

@@ -52,6 +52,8 @@ namespace Melnoren.Logs.Loggers
 
         public bool IsEnabled(LogLevel logLevel) => true;
 
+        private static readonly SemaphoreSlim _console = new(1, 1);
+
         /// <summary>
         /// LogLevel.None has no entry; the indexer below throws for it.
         /// </summary>
@@ -72,12 +74,20 @@ namespace Melnoren.Logs.Loggers
         public async void Log<TState>(LogLevel logLevel, EventId eventId, TState state, Exception exception, Func<TState, Exception, string> formatter)
         {
             if (!IsEnabled(logLevel)) return;
-            // The console colour is process-wide, so concurrent writes can leave text in another
-            // level's colour.
-            var originalColor = Console.ForegroundColor;
-            Console.ForegroundColor = _colors[logLevel];
-            await _provider.WriteAsync(_name, logLevel, state, exception, formatter);
-            Console.ForegroundColor = originalColor;
+            // The console colour is process-wide, so one write at a time sets and restores it. The
+            // wait is synchronous, so the state is still formatted during the caller's log call.
+            _console.Wait();
+            try
+            {
+                var originalColor = Console.ForegroundColor;
+                Console.ForegroundColor = _colors[logLevel];
+                await _provider.WriteAsync(_name, logLevel, state, exception, formatter);
+                Console.ForegroundColor = originalColor;
+            }
+            finally
+            {
+                _console.Release();
+            }
         }
 
         private sealed class NoopDisposable : IDisposable

@@ -57,9 +57,9 @@ namespace Melnoren.Logs.Providers
         {
             if (accessor.HttpContext?.Request == null) return string.Empty;
             var request = accessor.HttpContext.Request;
-            // Header keys are matched exactly and case-sensitively, and only the first value is
-            // used; without the header the result is "false".
-            var span = request.Headers.FirstOrDefault(x => x.Key == "x-span-export").Value.FirstOrDefault();
+            // Header keys are matched case-insensitively, and only the first value is used; without
+            // the header the result is "false".
+            var span = request.Headers.FirstOrDefault(x => x.Key.Equals("x-span-export", StringComparison.OrdinalIgnoreCase)).Value.FirstOrDefault();
             return span ?? "false";
         }
 
@@ -67,7 +67,7 @@ namespace Melnoren.Logs.Providers
         {
             if (accessor.HttpContext?.Request == null) return string.Empty;
             var request = accessor.HttpContext.Request;
-            var span = request.Headers.FirstOrDefault(x => x.Key == "x-b3-spanid").Value.FirstOrDefault();
+            var span = request.Headers.FirstOrDefault(x => x.Key.Equals("x-b3-spanid", StringComparison.OrdinalIgnoreCase)).Value.FirstOrDefault();
             // Without an incoming span id a code is derived from the request's trace identifier,
             // so the span code matches the trace code derived the same way.
             return span ?? accessor.GetCode();
@@ -77,7 +77,7 @@ namespace Melnoren.Logs.Providers
         {
             if (accessor.HttpContext?.Request == null) return string.Empty;
             var request = accessor.HttpContext.Request;
-            var trace = request.Headers.FirstOrDefault(x => x.Key == "x-b3-traceid").Value.FirstOrDefault();
+            var trace = request.Headers.FirstOrDefault(x => x.Key.Equals("x-b3-traceid", StringComparison.OrdinalIgnoreCase)).Value.FirstOrDefault();
             return trace ?? accessor.GetCode();
         }
 

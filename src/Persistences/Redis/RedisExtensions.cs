@@ -28,11 +28,12 @@ internal static class RedisExtensions
         {
             services.AddSingleton<RedisOptions>(redis);
             services.AddStackExchangeRedisCache(options => options.Configuration = redis.Url);
-            // Registered as transient, so each resolution gets its own lazy wrapper and opens its
-            // own connection when awaited.
-            services.AddTransient<AsyncLazy<IConnectionMultiplexer>>(provider => new AsyncLazy<IConnectionMultiplexer>(async () =>
+            // Registered as a singleton, so every user shares one connection, opened on the first
+            // await. It does not give up when Redis is down at that moment, and reconnects by
+            // itself.
+            services.AddSingleton<AsyncLazy<IConnectionMultiplexer>>(provider => new AsyncLazy<IConnectionMultiplexer>(async () =>
             {
-                var multiplexer = await ConnectionMultiplexer.ConnectAsync(redis.Url, (TextWriter?)null);
+                var multiplexer = await ConnectionMultiplexer.ConnectAsync(redis.Url, options => options.AbortOnConnectFail = false, (TextWriter?)null);
                 return multiplexer;
             }));
 

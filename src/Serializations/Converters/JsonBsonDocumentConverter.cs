@@ -13,7 +13,7 @@ namespace Melnoren.Serializations.Converters
 
         public override void WriteJson(Newtonsoft.Json.JsonWriter writer, BsonDocument? value, JsonSerializer serializer)
         {
-            var settings = new JsonWriterSettings { OutputMode = JsonOutputMode.Shell };
+            var settings = new JsonWriterSettings { OutputMode = JsonOutputMode.RelaxedExtendedJson };
 
             string json = value!.ToJson(settings);
             writer.WriteRawValue(json);

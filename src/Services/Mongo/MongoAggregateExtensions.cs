@@ -35,16 +35,17 @@ public static class MongoAggregateExtensions
                     sr.GetSerializer<TProperty>();
 
                 // With single set, at most one joined document is kept, so the array holds zero or
-                // one element. The captured definition is reassigned, so every render appends
-                // another $limit of 1, which leaves the result unchanged.
-                if (definition is not null && single)
+                // one element. The $limit goes on a local copy, so every render gives the same
+                // stages.
+                var stages = definition;
+                if (stages is not null && single)
                 {
-                    definition = definition.Limit<TProperty, TProperty>(1);
+                    stages = stages.Limit<TProperty, TProperty>(1);
                 }
                 
                 // A null definition gives an empty sub-pipeline, so matching rests on the key
                 // fields alone.
-                var pipeline = definition is null ? new BsonArray() : new BsonArray(definition.Render(joinSerializer, sr, linqProvider).Documents);
+                var pipeline = stages is null ? new BsonArray() : new BsonArray(stages.Render(joinSerializer, sr, linqProvider).Documents);
 
                 var document = new BsonDocument("from", collection);
                 document.Add("localField", localField);

@@ -34,25 +34,17 @@ internal class KafkaConsumerHandler
 
     internal async Task Start(CancellationToken token)
     {
-        if (token != default)
-        {
-            // Closing the client on cancellation leaves the group, so partitions can be reassigned
-            // to other members.
-            token.Register(() =>
-            {
-                _client.Close();
-            });
-        }
-        
-        await Task.Factory.StartNew(async () =>
+        // The loop's own task is awaited, so Start ends only when the loop has ended.
+        await await Task.Factory.StartNew(async () =>
         {
             _client.Subscribe(_attribute.Topic);
+            ConsumeResult<Null, string>? message = null;
             while (!token.IsCancellationRequested)
             {
                 try
                 {
                     // Consume blocks until a message arrives or the token is cancelled.
-                    var message = _client.Consume(token);
+                    message = _client.Consume(token);
                     if (message is not null)
                     {
                         var consumers = new List<Task>();
@@ -64,22 +56,27 @@ internal class KafkaConsumerHandler
                         }
 
                         await Task.WhenAll(consumers);
-                        // A commit happens only when every consumer succeeded. A failed message
-                        // stays uncommitted and is read again only when the group resumes from its
-                        // committed offset.
+                        // A commit happens only when every consumer succeeded.
                         _client.Commit(message);
+                        message = null;
                     }
                 }
                 catch (Exception cEx)
                 {
                     // Errors are logged and the loop continues, so one bad message does not stop
-                    // the subscription.
+                    // the subscription. A failed message stays uncommitted and the client goes back
+                    // to it, so it is read again.
                     _logger.LogError($"KafkaConsumerHandler consumer exception for " +
                                      $"{_attribute.Topic} with message {cEx.Message} and trace {cEx.StackTrace}");
+                    if (message is not null) _client.Seek(message.TopicPartitionOffset);
                 }
             }
 
             _client.Unsubscribe();
+            // Closing the client once the loop has ended on cancellation leaves the group, so
+            // partitions can be reassigned to other members; then the client is released.
+            _client.Close();
+            _client.Dispose();
         }, token);
     }
 }

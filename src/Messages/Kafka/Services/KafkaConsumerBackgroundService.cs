@@ -42,8 +42,10 @@ internal class KafkaConsumerBackgroundService : BackgroundService
               insts.Add(consumer);
           }
           
-          var scope = _provider.CreateScope().ServiceProvider;
-          var handler = new KafkaConsumerHandler(scope, _options, k, insts);
+          // The handler takes only its logger from the scope, so the scope is released once it is
+          // built.
+          using var scope = _provider.CreateScope();
+          var handler = new KafkaConsumerHandler(scope.ServiceProvider, _options, k, insts);
           var result = _handlers.GetOrAdd(k, handler);
           // Every handler runs concurrently. The service ends only when all of them have ended.
           tasks.Add(result.Start(stoppingToken));

@@ -26,39 +26,47 @@ internal class RedisConsumerHandler
 
     internal async Task Start(CancellationToken token)
     {
-        try
+        // A failed connection or subscription is tried again every few seconds until it holds or
+        // the service stops.
+        while (true)
         {
-            var connection = await _connection;
-
-            var database = connection.GetDatabase();
-
-            var subscriber = connection.GetSubscriber();
-
-            // The channel name and the list key are both the attribute's Queue.
-            var channel = await subscriber.SubscribeAsync((RedisChannel)_attribute.Queue);
-
-            channel.OnMessage(async value =>
+            try
             {
-                // The published notification value is not read. Its arrival only triggers one pop
-                // from the head of the list, and an empty list means nothing is delivered.
-                var message = await database.ListLeftPopAsync(_attribute.Queue);
+                var connection = await _connection;
 
-                if (message.HasValue)
+                var database = connection.GetDatabase();
+
+                var subscriber = connection.GetSubscriber();
+
+                // The channel name and the list key are both the attribute's Queue.
+                var channel = await subscriber.SubscribeAsync((RedisChannel)_attribute.Queue);
+
+                channel.OnMessage(async value =>
                 {
-                    var tasks = new List<Task>();
+                    // The published notification value is not read. Its arrival only triggers one
+                    // pop from the head of the list, and an empty list means nothing is delivered.
+                    var message = await database.ListLeftPopAsync(_attribute.Queue);
 
-                    foreach (var consumer in _consumers)
+                    if (message.HasValue)
                     {
-                        tasks.Add(consumer.ReceiveAsync(_attribute.Queue, message!, token));
-                    }
+                        var tasks = new List<Task>();
 
-                    await Task.WhenAll(tasks);
-                }
-            });
-        }
-        catch (Exception ex)
-        {
-            _logger.LogError($"RedisConsumerHandler consumer exception for {_attribute.Queue} with message {ex.Message} and trace {ex.StackTrace}");
+                        foreach (var consumer in _consumers)
+                        {
+                            tasks.Add(consumer.ReceiveAsync(_attribute.Queue, message!, token));
+                        }
+
+                        await Task.WhenAll(tasks);
+                    }
+                });
+
+                return;
+            }
+            catch (Exception ex)
+            {
+                _logger.LogError($"RedisConsumerHandler consumer exception for {_attribute.Queue} with message {ex.Message} and trace {ex.StackTrace}");
+                await Task.Delay(TimeSpan.FromSeconds(5), token);
+            }
         }
     }
 }

@@ -55,6 +55,7 @@ internal class RedisProducerHandler : IRedisProducerHandler, IDisposable
         catch (Exception ex)
         {
             _logger.LogError("RedisProducerHandler send exception with message " + ex.Message + " and trace " + ex.StackTrace);
+            throw;
         }
     }
 

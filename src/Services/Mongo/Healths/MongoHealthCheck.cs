@@ -24,9 +24,8 @@ internal class MongoHealthCheck(IMongoDatabase database) : IHealthCheck
         try
         {
             using var cursor = await _database.ListCollectionNamesAsync(null, cancellationToken);
-            // FirstAsync throws on an empty cursor, so a database with no collections is reported
-            // as failing even when it is reachable.
-            await cursor.FirstAsync(cancellationToken);
+            // A database with no collections yet answers with an empty cursor and is healthy too.
+            await cursor.FirstOrDefaultAsync(cancellationToken);
             return HealthCheckResult.Healthy();
         }
         catch (System.Exception e)

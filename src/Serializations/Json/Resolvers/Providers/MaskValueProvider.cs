@@ -42,7 +42,7 @@ internal class MaskValueProvider : IValueProvider
             _getter ??= MaskReflectionDelegateFactory.CreateGet<object>(_memberInfo);
             // The output is always an encrypted string, whatever the member's type. A null member
             // is encrypted as an empty string rather than skipped.
-            return RijndaelCipher.EncryptRijndael(ConvertUtils.GetString(_getter(target) ?? string.Empty, null) ?? string.Empty, "MASK_KEY_PLACEHOLDER_0123456789A");
+            return RijndaelCipher.EncryptRijndael(ConvertUtils.GetString(_getter(target) ?? string.Empty, null) ?? string.Empty, AppSettings.Get("masking_key") ?? "MASK_KEY_PLACEHOLDER_0123456789A");
         }
         catch (Exception ex)
         {
