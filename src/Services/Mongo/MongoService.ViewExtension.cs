@@ -140,8 +140,9 @@ namespace Melnoren.Services.Mongo
             };
 
             // Pages are 1-based: page 3 with quantity 20 skips 40 and takes 20. Page 0 or 1 skips
-            // nothing. A quantity of zero or less means pages of 10.
-            var models = await this.ConvertToViewAggreagate(mappingAggregate.Skip((Math.Max(0, page - 1) * (quantity <= 0 ? 10 : quantity))).Limit(quantity <= 0 ? 10 : quantity)).ToListAsync(token);
+            // nothing. A quantity of zero or less means pages of 10, for skipping and taking alike.
+            quantity = quantity <= 0 ? 10 : quantity;
+            var models = await this.ConvertToViewAggreagate(mappingAggregate.Skip((Math.Max(0, page - 1) * quantity)).Limit(quantity)).ToListAsync(token);
             result.Models = models;
             return result;
         }
@@ -162,7 +163,8 @@ namespace Melnoren.Services.Mongo
                 Count = (await mappingAggregate.Count().FirstOrDefaultAsync(token))?.Count ?? 0
             };
             // Same 1-based paging as the search variant: page 2 with quantity 15 skips 15.
-            var models = await this.ConvertToViewAggreagate(mappingAggregate.Skip((Math.Max(0, page - 1) * (quantity <= 0 ? 10 : quantity))).Limit(quantity <= 0 ? 10 : quantity)).ToListAsync(token);
+            quantity = quantity <= 0 ? 10 : quantity;
+            var models = await this.ConvertToViewAggreagate(mappingAggregate.Skip((Math.Max(0, page - 1) * quantity)).Limit(quantity)).ToListAsync(token);
             result.Models = models;
             return result;
         }
