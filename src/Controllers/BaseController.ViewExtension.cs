@@ -57,7 +57,7 @@ namespace Melnoren.Controllers
             var sort = _service.CreateSortExpression().Ascending(x => x.Name);
             
             // Dữ liệu chỉ lấy là trạng thái ACTIVE
-            var filter = default(System.Linq.Expressions.Expression<Func<TEntity, bool>>) ?? (x => x.Status == "ACTIVE");
+            System.Linq.Expressions.Expression<Func<TEntity, bool>> filter = x => x.Status == "ACTIVE";
            
             // Lấy về danh sách các bản ghi theo biểu thức filter, sắp xếp
             var results = await _service.GetByExpression(filter, sort, token);
@@ -160,7 +160,7 @@ namespace Melnoren.Controllers
             }
 
             // Định nghĩa biểu thức tìm kiếm là Id, vì trường hợp tạo bản ghi mới thì không bao giờ có id
-            var filter = default(System.Linq.Expressions.Expression<Func<TEntity, bool>>) ?? (x => x.Id == MongoDB.Bson.ObjectId.GenerateNewId().ToString());
+            System.Linq.Expressions.Expression<Func<TEntity, bool>> filter = x => x.Id == MongoDB.Bson.ObjectId.GenerateNewId().ToString();
 
             // Ánh xạ dữ liệu tạo hoặc cập nhật giá trị
             var action = await PrepareActionDefinition(request, await GetAction(request));
@@ -405,7 +405,7 @@ namespace Melnoren.Controllers
             // All messages are joined into one string. For example, errors "Name required" and
             // "Code too long" give "Name required, Code too long".
             var message = string.Join(", ", result.Errors.Select(v => v.ErrorMessage));
-            return new BadRequestObjectResult(new { Code = "400.00", ShortMessage = "Dữ liệu không hợp lệ. Vui lòng kiểm tra lại", Message = message });
+            return new BadRequestObjectResult(new { Code = "400.00", ShortMessage = BehaviorConstants.DEFAULT_VALIDATION_MESSAGE, Message = message });
         }
         #endregion
     }

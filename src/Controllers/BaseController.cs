@@ -70,8 +70,8 @@ namespace Melnoren.Controllers
             ISortExpression<T> sort = GetSort(Request.Query);
             // A null search text is passed as an empty string so the service always receives a
             // value.
-            FetchResult<T> result2 = await _service.SearchPagingByExpression(page, quantity, filter.Text ?? string.Empty, definition, sort, token);
-            return Ok(result2);
+            FetchResult<T> records = await _service.SearchPagingByExpression(page, quantity, filter.Text ?? string.Empty, definition, sort, token);
+            return Ok(records);
         }
 
         [HttpPost("{idOrCode}")]
@@ -348,7 +348,7 @@ namespace Melnoren.Controllers
             var message = new
             {
                 Code = "400.00",
-                Message = "Dữ liệu không hợp lệ. Vui lòng kiểm tra lại",
+                Message = BehaviorConstants.DEFAULT_VALIDATION_MESSAGE,
                 Details = details
             };
             return new BadRequestObjectResult(message);
