@@ -97,7 +97,7 @@ internal static class ConvertHelpers
     /// <summary>
     /// An empty format yields the default for every input, even a DateTime value.
     /// </summary>
-    internal static DateTime GetDateTimeExact(object? value, string format = "yyyy-MM-dd HH:mm:ss",
+    internal static DateTime GetDateTimeExact(object? value, string format = MelnorenConstants.DATETIME_DEFAULT_FORMAT,
         DateTime defaultValue = default)
     {
         if (string.IsNullOrEmpty(format))
@@ -117,7 +117,7 @@ internal static class ConvertHelpers
         };
     }
 
-    internal static DateTime? GetNullableDateTimeExact(object? value, string format = "yyyy-MM-dd HH:mm:ss",
+    internal static DateTime? GetNullableDateTimeExact(object? value, string format = MelnorenConstants.DATETIME_DEFAULT_FORMAT,
         DateTime? defaultValue = null)
     {
         if (string.IsNullOrEmpty(format))
@@ -162,7 +162,7 @@ internal static class ConvertHelpers
     /// <summary>
     /// A DateTime value keeps only its date part; the time of day is dropped.
     /// </summary>
-    internal static DateOnly GetDateOnlyExact(object? value, string format = "yyyy-MM-dd",
+    internal static DateOnly GetDateOnlyExact(object? value, string format = MelnorenConstants.DATEONLY_DEFAULT_FORMAT,
         DateOnly defaultValue = default)
     {
         if (string.IsNullOrEmpty(format))
@@ -182,7 +182,7 @@ internal static class ConvertHelpers
         };
     }
 
-    internal static DateOnly? GetNullableDateOnlyExact(object? value, string format = "yyyy-MM-dd",
+    internal static DateOnly? GetNullableDateOnlyExact(object? value, string format = MelnorenConstants.DATEONLY_DEFAULT_FORMAT,
         DateOnly? defaultValue = null)
     {
         if (string.IsNullOrEmpty(format))
@@ -193,8 +193,8 @@ internal static class ConvertHelpers
         return value switch
         {
             null => defaultValue,
-            DateTime dt => DateOnly.FromDateTime(dt),
-            DateOnly dt2 => dt2,
+            DateTime n => DateOnly.FromDateTime(n),
+            DateOnly n => n,
             _ => DateOnly.TryParseExact(GetString(value), format, null, DateTimeStyles.None, out var result)
                 ? result
                 : defaultValue
@@ -220,7 +220,7 @@ internal static class ConvertHelpers
         return value switch
         {
             null => defaultValue,
-            DateTime dt => DateOnly.FromDateTime(dt),
+            DateTime n => DateOnly.FromDateTime(n),
             DateOnly n => n,
             _ => DateOnly.TryParse(GetString(value), out var result) ? result : defaultValue
         };
@@ -229,7 +229,7 @@ internal static class ConvertHelpers
     /// <summary>
     /// A DateTime value keeps only its time of day.
     /// </summary>
-    internal static TimeOnly GetTimeOnlyExact(object? value, string format = "HH:mm:ss",
+    internal static TimeOnly GetTimeOnlyExact(object? value, string format = MelnorenConstants.TIMEONLY_DEFAULT_FORMAT,
         TimeOnly defaultValue = default)
     {
         if (string.IsNullOrEmpty(format))
@@ -248,7 +248,7 @@ internal static class ConvertHelpers
         };
     }
 
-    internal static TimeOnly? GetNullableTimeOnlyExact(object? value, string format = "HH:mm:ss",
+    internal static TimeOnly? GetNullableTimeOnlyExact(object? value, string format = MelnorenConstants.TIMEONLY_DEFAULT_FORMAT,
         TimeOnly? defaultValue = null)
     {
         if (string.IsNullOrEmpty(format))
@@ -259,8 +259,8 @@ internal static class ConvertHelpers
         return value switch
         {
             null => defaultValue,
-            DateTime dt => TimeOnly.FromDateTime(dt),
-            TimeOnly dt2 => dt2,
+            DateTime n => TimeOnly.FromDateTime(n),
+            TimeOnly n => n,
             _ => TimeOnly.TryParseExact(GetString(value), format, null, DateTimeStyles.None, out var result)
                 ? result
                 : defaultValue

@@ -44,13 +44,13 @@ public static class ConvertUtils
     /// <summary>
     /// Exact format default "yyyy-MM-dd HH:mm:ss"; an empty format always returns defaultValue.
     /// </summary>
-    public static DateTime GetDateTimeExact(object? value, string format = "yyyy-MM-dd HH:mm:ss",
+    public static DateTime GetDateTimeExact(object? value, string format = MelnorenConstants.DATETIME_DEFAULT_FORMAT,
         DateTime defaultValue = default)
     {
         return ConvertHelpers.GetDateTimeExact(value, format, defaultValue);
     }
 
-    public static DateTime? GetNullableDateTimeExact(object? value, string format = "yyyy-MM-dd HH:mm:ss",
+    public static DateTime? GetNullableDateTimeExact(object? value, string format = MelnorenConstants.DATETIME_DEFAULT_FORMAT,
         DateTime? defaultValue = null)
     {
         return ConvertHelpers.GetNullableDateTimeExact(value, format, defaultValue);
@@ -72,13 +72,13 @@ public static class ConvertUtils
     /// <summary>
     /// DateTime inputs lose their time; an empty format returns defaultValue.
     /// </summary>
-    public static DateOnly GetDateOnlyExact(object? value, string format = "yyyy-MM-dd",
+    public static DateOnly GetDateOnlyExact(object? value, string format = MelnorenConstants.DATEONLY_DEFAULT_FORMAT,
         DateOnly defaultValue = default)
     {
         return ConvertHelpers.GetDateOnlyExact(value, format, defaultValue);
     }
 
-    public static DateOnly? GetNullableDateOnlyExact(object? value, string format = "yyyy-MM-dd",
+    public static DateOnly? GetNullableDateOnlyExact(object? value, string format = MelnorenConstants.DATEONLY_DEFAULT_FORMAT,
         DateOnly? defaultValue = null)
     {
         return ConvertHelpers.GetNullableDateOnlyExact(value, format, defaultValue);
@@ -97,12 +97,12 @@ public static class ConvertUtils
     /// <summary>
     /// DateTime inputs keep only the time of day; an empty format returns defaultValue.
     /// </summary>
-    public static TimeOnly GetTimeOnlyExact(object? value, string format = "HH:mm:ss", TimeOnly defaultValue = default)
+    public static TimeOnly GetTimeOnlyExact(object? value, string format = MelnorenConstants.TIMEONLY_DEFAULT_FORMAT, TimeOnly defaultValue = default)
     {
         return ConvertHelpers.GetTimeOnlyExact(value, format, defaultValue);
     }
 
-    public static TimeOnly? GetNullableTimeOnlyExact(object? value, string format = "HH:mm:ss",
+    public static TimeOnly? GetNullableTimeOnlyExact(object? value, string format = MelnorenConstants.TIMEONLY_DEFAULT_FORMAT,
         TimeOnly? defaultValue = null)
     {
         return ConvertHelpers.GetNullableTimeOnlyExact(value, format, defaultValue);

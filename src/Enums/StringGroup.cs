@@ -30,22 +30,22 @@ public static class StringGroupExtensions
 
       if ((group & StringGroup.Lowers) == StringGroup.Lowers)
       {
-         sb.Append("abcdefghijklmnopqrstuvwxyz");
+         sb.Append(MelnorenConstants.CHARS_LOWERS);
       }
 
       if ((group & StringGroup.Uppers) == StringGroup.Uppers)
       {
-         sb.Append("ABCDEFGHIJKLMNOPQRSTUVWXYZ");
+         sb.Append(MelnorenConstants.CHARS_UPPERS);
       }
 
       if ((group & StringGroup.Numbers) == StringGroup.Numbers)
       {
-         sb.Append("0123456789");
+         sb.Append(MelnorenConstants.CHARS_NUMBERS);
       }
 
       if ((group & StringGroup.Symbols) == StringGroup.Symbols)
       {
-         sb.Append("`~!@#$%^&*()-_=+[]{}\\|;:'\"<,>.?/");
+         sb.Append(MelnorenConstants.CHARS_SYMBOLS);
       }
 
       return sb.ToString();

@@ -1,4 +1,5 @@
 using Melnoren.Attributes;
+using Melnoren.Logs.Constants;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.Filters;
@@ -29,7 +30,7 @@ namespace Melnoren.Logs.Filters
             context.HttpContext.Items["StartTime"] = DateTime.Now;
             // Same pattern as the log timestamp format, so request times line up with record
             // times.
-            context.HttpContext.Items["RequestTime"] = DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss.fffK");
+            context.HttpContext.Items["RequestTime"] = DateTime.Now.ToString(LogConstants.DATETIME_LOG_DEFAULT_FORMAT);
             // Uses the already bound action arguments, so this has to run before the action
             // executes.
             context.HttpContext.Items["AspNetCoreTracing"] = context.HttpContext.Request.CreateAspNetCoreTracing(context.ActionArguments);

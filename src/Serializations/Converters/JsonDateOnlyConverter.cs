@@ -11,12 +11,12 @@ namespace Melnoren.Serializations.Converters
         {
             var value = serializer.Deserialize<string>(reader);
 
-            return DateOnly.ParseExact(value ?? string.Empty, "yyyy-MM-dd");
+            return DateOnly.ParseExact(value ?? string.Empty, MelnorenConstants.DATEONLY_DEFAULT_FORMAT);
         }
 
         public override void WriteJson(JsonWriter writer, DateOnly value, JsonSerializer serializer)
         {
-            writer.WriteValue(value.ToString("yyyy-MM-dd"));
+            writer.WriteValue(value.ToString(MelnorenConstants.DATEONLY_DEFAULT_FORMAT));
         }
     }
 }

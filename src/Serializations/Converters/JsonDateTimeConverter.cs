@@ -11,12 +11,12 @@ namespace Melnoren.Serializations.Converters
         {
             var value = serializer.Deserialize<string>(reader);
 
-            return DateTime.ParseExact(value ?? string.Empty, "yyyy-MM-dd HH:mm:ss", null);
+            return DateTime.ParseExact(value ?? string.Empty, MelnorenConstants.DATETIME_DEFAULT_FORMAT, null);
         }
 
         public override void WriteJson(JsonWriter writer, DateTime value, JsonSerializer serializer)
         {
-            writer.WriteValue(value.ToString("yyyy-MM-dd HH:mm:ss"));
+            writer.WriteValue(value.ToString(MelnorenConstants.DATETIME_DEFAULT_FORMAT));
         }
     }
 }

@@ -11,12 +11,12 @@ namespace Melnoren.Serializations.Converters
         {
             var value = serializer.Deserialize<string>(reader);
 
-            return TimeOnly.ParseExact(value ?? string.Empty, "HH:mm:ss");
+            return TimeOnly.ParseExact(value ?? string.Empty, MelnorenConstants.TIMEONLY_DEFAULT_FORMAT);
         }
 
         public override void WriteJson(JsonWriter writer, TimeOnly value, JsonSerializer serializer)
         {
-            writer.WriteValue(value.ToString("HH:mm:ss"));
+            writer.WriteValue(value.ToString(MelnorenConstants.TIMEONLY_DEFAULT_FORMAT));
         }
     }
 }

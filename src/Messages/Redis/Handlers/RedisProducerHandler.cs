@@ -50,7 +50,7 @@ internal class RedisProducerHandler : IRedisProducerHandler, IDisposable
 
             // The payload is only a timestamp that wakes subscribers. The message itself travels
             // in the list.
-            await subscriber.PublishAsync((RedisChannel)queue, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
+            await subscriber.PublishAsync((RedisChannel)queue, DateTime.Now.ToString(MelnorenConstants.DATETIME_DEFAULT_FORMAT));
         }
         catch (Exception ex)
         {

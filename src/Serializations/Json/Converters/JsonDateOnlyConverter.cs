@@ -9,12 +9,12 @@ internal class JsonDateOnlyConverter : JsonConverter<DateOnly>
     {
         var stringValue = serializer.Deserialize<string>(reader);
         // The format is strict: a JSON null, or any other date layout, throws FormatException.
-        return DateOnly.ParseExact(stringValue ?? string.Empty, "yyyy-MM-dd");
+        return DateOnly.ParseExact(stringValue ?? string.Empty, MelnorenConstants.DATEONLY_DEFAULT_FORMAT);
     }
 
     public override void WriteJson(JsonWriter writer, DateOnly value, JsonSerializer serializer)
     {
-        writer.WriteValue(value.ToString("yyyy-MM-dd"));
+        writer.WriteValue(value.ToString(MelnorenConstants.DATEONLY_DEFAULT_FORMAT));
     }
 
     public override bool CanRead => true;

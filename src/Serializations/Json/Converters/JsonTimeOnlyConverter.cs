@@ -10,13 +10,13 @@ internal class JsonTimeOnlyConverter : JsonConverter<TimeOnly>
         var stringValue = serializer.Deserialize<string>(reader);
         // The format is strict 24-hour time; fractional seconds and null are rejected with
         // FormatException.
-        return TimeOnly.ParseExact(stringValue ?? string.Empty, "HH:mm:ss");
+        return TimeOnly.ParseExact(stringValue ?? string.Empty, MelnorenConstants.TIMEONLY_DEFAULT_FORMAT);
     }
 
     public override void WriteJson(JsonWriter writer, TimeOnly value, JsonSerializer serializer)
     {
         // Sub-second precision is dropped when writing.
-        writer.WriteValue(value.ToString("HH:mm:ss"));
+        writer.WriteValue(value.ToString(MelnorenConstants.TIMEONLY_DEFAULT_FORMAT));
     }
 
     public override bool CanRead => true;

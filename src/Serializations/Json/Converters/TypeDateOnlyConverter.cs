@@ -25,7 +25,7 @@ internal class TypeDateOnlyConverter : TypeConverter
         {
             // Only yyyy-MM-dd parses; other layouts throw FormatException, which model binding
             // reports as an invalid value.
-            return DateOnly.ParseExact(strValue, "yyyy-MM-dd");
+            return DateOnly.ParseExact(strValue, MelnorenConstants.DATEONLY_DEFAULT_FORMAT);
         }
         return base.ConvertFrom(context, culture, value);
     }
@@ -44,7 +44,7 @@ internal class TypeDateOnlyConverter : TypeConverter
         if (destinationType == typeof(string) && value is DateOnly dateOnlyValue)
         {
             // Uses the same layout as parsing, so values round-trip through query strings.
-            return dateOnlyValue.ToString("yyyy-MM-dd");
+            return dateOnlyValue.ToString(MelnorenConstants.DATEONLY_DEFAULT_FORMAT);
         }
         return base.ConvertTo(context, culture, value, destinationType);
     }

@@ -24,7 +24,7 @@ internal class TypeTimeOnlyConverter : TypeConverter
         if (value is string strValue)
         {
             // Only 24-hour HH:mm:ss parses; a value without seconds throws FormatException.
-            return TimeOnly.ParseExact(strValue, "HH:mm:ss");
+            return TimeOnly.ParseExact(strValue, MelnorenConstants.TIMEONLY_DEFAULT_FORMAT);
         }
         return base.ConvertFrom(context, culture, value);
     }
@@ -43,7 +43,7 @@ internal class TypeTimeOnlyConverter : TypeConverter
         if (destinationType == typeof(string) && value is TimeOnly timeOnlyValue)
         {
             // Any fractional seconds are dropped in the string form.
-            return timeOnlyValue.ToString("HH:mm:ss");
+            return timeOnlyValue.ToString(MelnorenConstants.TIMEONLY_DEFAULT_FORMAT);
         }
         return base.ConvertTo(context, culture, value, destinationType);
     }
