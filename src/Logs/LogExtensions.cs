@@ -112,9 +112,9 @@ internal static class LogExtensions
             return real.ToString();
         }
 
-        if (request.Headers.TryGetValue("x-forwarded-for", out var xfr))
+        if (request.Headers.TryGetValue("x-forwarded-for", out var forwardedFor))
         {
-            return xfr.ToString();
+            return forwardedFor.ToString();
         }
 
         // Falls back to the socket peer, or an empty string when that is unknown.

@@ -25,8 +25,7 @@ namespace Melnoren.Logs.Filters
         {
             // Relies on the request filter having stored "StartTime"; when that filter did not run
             // this value is missing.
-            var duration = context.HttpContext.Items["StartTime"];
-            var start = duration.GetDateTime();
+            var start = context.HttpContext.Items["StartTime"].GetDateTime();
             var noLog = context.ActionDescriptor.EndpointMetadata.Any(em => em.GetType() == typeof(NoLogAttribute));
             var result = HandleException(context.Exception);
             context.Result = result;
@@ -42,9 +41,7 @@ namespace Melnoren.Logs.Filters
 
         public static ObjectResult HandleException(Exception ex)
         {
-            string code;
-            string message;
-            (code, message) = ex switch
+            var (code, message) = ex switch
             {
                 CaughtableException caught => (caught.Code, caught.Message),
                 UncaughtableException uncaught => (uncaught.Code, uncaught.Message),

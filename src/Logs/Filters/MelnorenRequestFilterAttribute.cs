@@ -24,7 +24,7 @@ namespace Melnoren.Logs.Filters
         }
         public async Task OnActionExecutionAsync(ActionExecutingContext context, ActionExecutionDelegate next)
         {
-            // Step 1. Get important properties
+            // Buffering, timing and tracing are set up before the action runs.
             context.HttpContext.Request.EnableBuffering();
             IHeaderDictionary headers = context.HttpContext.Request.Headers;
             context.HttpContext.Items["StartTime"] = DateTime.Now;
@@ -35,7 +35,6 @@ namespace Melnoren.Logs.Filters
             // executes.
             context.HttpContext.Items["AspNetCoreTracing"] = context.HttpContext.Request.CreateAspNetCoreTracing(context.ActionArguments);
 
-            // Step 1.1: Check NoLog attribute to exit context
             var noLog = context.ActionDescriptor.EndpointMetadata.Any(em => em.GetType() == typeof(NoLogAttribute));
             // NoLog skips only the log line; the timing and tracing items are still set for later
             // filters.
@@ -44,7 +43,6 @@ namespace Melnoren.Logs.Filters
                 await _logger.LogRequest(headers);
             }
 
-            // Step 2. Call into rest of ASP.NET Core Web API
             await next();
 
         }

@@ -21,23 +21,20 @@ namespace Melnoren.Logs.Filters
         }
         public async Task OnResultExecutionAsync(ResultExecutingContext context, ResultExecutionDelegate next)
         {
-            // Step 1. Obtain previously calculated start time and all important
+            // The start time stored by the request filter gives the duration.
             var start = context.HttpContext.Items["StartTime"].GetDateTime();
             var headers = context.HttpContext.Request.Headers;
             // Read before the result runs, so this is the status at that point, not necessarily
             // the one finally sent.
             var status = context.HttpContext.Response.StatusCode;
 
-            // Step 1.1: Check NoLog attribute exist to exit to context
             var noLog = context.ActionDescriptor.EndpointMetadata.Any(em => em.GetType() == typeof(NoLogAttribute));
 
-            // Step 1.2: Make general log
             if (!noLog)
             {
                 await LogResponse(headers, status, context.Result, (long)DateTime.Now.Subtract(start).TotalMilliseconds);
             }
 
-            // Step 2. Call into the rest of ASP.NET Core Web API
             await next();
         }
 

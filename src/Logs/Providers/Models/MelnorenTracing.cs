@@ -1,3 +1,4 @@
+using Melnoren.Logs.Constants;
 using Melnoren.Logs.Providers.Converters;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
@@ -20,7 +21,7 @@ namespace Melnoren.Logs.Providers.Models
             // Local time, not UTC; the converter's "K" adds the offset so readers can normalise
             // it.
             Timestamp = DateTime.Now;
-            Version = "1";
+            Version = LogConstants.LOG_VERSION;
             // Null for threads without a name, which includes most pool threads.
             ThreadName = Thread.CurrentThread.Name;
             // Falls back to the machine name when "service_name" is not configured.
