@@ -40,8 +40,6 @@ internal class HttpContentUtils
 
     internal static MelnorenFile ToMelnorenFile(IFormFile file)
     {
-        var buffers = file.OpenReadStream().GetBuffers();
-
         return ToMelnorenFile(file.OpenReadStream(), file.Name, file.FileName);
     }
 

@@ -64,8 +64,8 @@ public static class ContentUtils
     internal static HttpTracingContent GetJsonTracingContent(Dictionary<string, string> headers, object value = null)
     {
         // JToken takes arrays, lists and objects alike; a null value becomes an empty object.
-        var jObject = JToken.FromObject(value ?? new());
-        var json = JsonConvert.SerializeObject(jObject, JsonExtensions.GetMelnorenSerializerSettings());
+        var token = JToken.FromObject(value ?? new());
+        var json = JsonConvert.SerializeObject(token, JsonExtensions.GetMelnorenSerializerSettings());
         return new()
         {
             Headers = headers,
@@ -109,8 +109,8 @@ public static class ContentUtils
             case TextStringContent textContent:
             {
                 var headers = GetHeaders(content.Headers);
-                var json = await textContent.GetContent();
-                return GetMaskingTracingContent(headers, json);
+                var text = await textContent.GetContent();
+                return GetMaskingTracingContent(headers, text);
             }
 
             case FormContent formContent:
@@ -122,9 +122,9 @@ public static class ContentUtils
                     .Split(",")
                     .Where(x => !string.IsNullOrEmpty(x))
                     .ToList();
-                var entry = (await formContent.GetContent()).Split('&');
+                var entries = (await formContent.GetContent()).Split('&');
                 var queries = new Dictionary<string, string>();
-                foreach (var item in entry)
+                foreach (var item in entries)
                 {
                     // Only the part before the second '=' is kept as the value, so "a=b=c" is
                     // recorded as a with value b.
@@ -146,11 +146,11 @@ public static class ContentUtils
                 return GetBinaryTracingContent(headers);
             }
 
-            case MultipartContent _:
+            case MultipartContent multipartContent:
             {
                 var headers = GetHeaders(content.Headers);
                 var contents = new List<HttpTracingContent>();
-                foreach (var item in (MultipartContent)content)
+                foreach (var item in multipartContent)
                 {
                     // Each part is traced by the same rules, so a form part is masked, a text part
                     // is encrypted, and nested multiparts recurse.
@@ -174,8 +174,8 @@ public static class ContentUtils
             case not null when content.Headers.ContentType?.MediaType.IsTextContent() == true:
             {
                 var headers = GetHeaders(content.Headers);
-                var json = await content.ReadAsStringAsync();
-                return GetMaskingTracingContent(headers, json);
+                var text = await content.ReadAsStringAsync();
+                return GetMaskingTracingContent(headers, text);
             }
 
             default:

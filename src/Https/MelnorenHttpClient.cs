@@ -225,18 +225,18 @@ public abstract class MelnorenHttpClient
     {
         var content = await response.Content.ReadAsStringAsync(token);
 
-        MessageResponse m;
+        MessageResponse error;
 
         try
         {
-            m = JsonConvert.DeserializeObject<MessageResponse>(content);
+            error = JsonConvert.DeserializeObject<MessageResponse>(content);
         }
         catch (JsonException)
         {
-            m = null;
+            error = null;
         }
 
-        throw m is null ? new CaughtableException("Có lỗi xảy ra, vui lòng liên hệ quản trị viên") : new CaughtableException(m.Code, m.Message);
+        throw error is null ? new CaughtableException("Có lỗi xảy ra, vui lòng liên hệ quản trị viên") : new CaughtableException(error.Code, error.Message);
     }
 
     protected virtual async Task ThrowInternalServerError(HttpResponseMessage response,

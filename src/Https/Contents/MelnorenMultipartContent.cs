@@ -11,7 +11,7 @@ internal class MelnorenMultipartContent : MultipartFormDataContent, IMelnorenMul
 {
    public IMelnorenMultipartContent Add(IMelnorenContent content)
    {
-      ((MultipartContent)this).Add(content.GetHttpContent());
+      Add(content.GetHttpContent());
       return this;
    }
 
