@@ -61,13 +61,13 @@ internal class KafkaConsumerHandler
                         message = null;
                     }
                 }
-                catch (Exception cEx)
+                catch (Exception ex)
                 {
                     // Errors are logged and the loop continues, so one bad message does not stop
                     // the subscription. A failed message stays uncommitted and the client goes back
                     // to it, so it is read again.
                     _logger.LogError($"KafkaConsumerHandler consumer exception for " +
-                                     $"{_attribute.Topic} with message {cEx.Message} and trace {cEx.StackTrace}");
+                                     $"{_attribute.Topic} with message {ex.Message} and trace {ex.StackTrace}");
                     if (message is not null) _client.Seek(message.TopicPartitionOffset);
                 }
             }

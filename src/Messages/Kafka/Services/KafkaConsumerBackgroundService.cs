@@ -27,28 +27,28 @@ internal class KafkaConsumerBackgroundService : BackgroundService
 
     protected override async Task ExecuteAsync(CancellationToken stoppingToken)
     {
-        var dk = GetMaps();
+        var maps = GetMaps();
         var tasks = new List<Task>();
 
-        foreach (var (k, v) in dk)
+        foreach (var (attribute, types) in maps)
         {
-          var insts = new List<MelnorenConsumer>();
+            var consumers = new List<MelnorenConsumer>();
 
-          foreach (var type in v)
-          {
-              // Types that do not resolve to MelnorenConsumer are skipped. If none resolve, the
-              // handler still consumes and commits messages with nothing run.
-              if (_provider.GetServiceOrCreateInstance(type) is not MelnorenConsumer consumer) continue;
-              insts.Add(consumer);
-          }
-          
-          // The handler takes only its logger from the scope, so the scope is released once it is
-          // built.
-          using var scope = _provider.CreateScope();
-          var handler = new KafkaConsumerHandler(scope.ServiceProvider, _options, k, insts);
-          var result = _handlers.GetOrAdd(k, handler);
-          // Every handler runs concurrently. The service ends only when all of them have ended.
-          tasks.Add(result.Start(stoppingToken));
+            foreach (var type in types)
+            {
+                // Types that do not resolve to MelnorenConsumer are skipped. If none resolve, the
+                // handler still consumes and commits messages with nothing run.
+                if (_provider.GetServiceOrCreateInstance(type) is not MelnorenConsumer consumer) continue;
+                consumers.Add(consumer);
+            }
+
+            // The handler takes only its logger from the scope, so the scope is released once it is
+            // built.
+            using var scope = _provider.CreateScope();
+            var handler = new KafkaConsumerHandler(scope.ServiceProvider, _options, attribute, consumers);
+            var running = _handlers.GetOrAdd(attribute, handler);
+            // Every handler runs concurrently. The service ends only when all of them have ended.
+            tasks.Add(running.Start(stoppingToken));
         }
 
         await Task.WhenAll(tasks);

@@ -42,7 +42,7 @@ internal class RabbitProducerHandler : IRabbitProducerHandler, IDisposable
         Dispose(false);
     }
 
-    public async Task SendAsync(string exchange, string routing, string message, CancellationToken c = default)
+    public async Task SendAsync(string exchange, string routing, string message, CancellationToken token = default)
     {
         await Task.CompletedTask;
 

@@ -36,7 +36,7 @@ internal class RedisProducerHandler : IRedisProducerHandler, IDisposable
     /// The item goes to the tail of the list and the consumer pops from the head, so items are
     /// taken in the order pushed.
     /// </summary>
-    public async Task SendAsync(string queue, string message, CancellationToken c = default)
+    public async Task SendAsync(string queue, string message, CancellationToken token = default)
     {
         try
         {
