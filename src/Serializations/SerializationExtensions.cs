@@ -30,7 +30,7 @@ namespace Melnoren.Serializations
             return options;
         }
 
-        public static void ApplyMelnorenJson(this IServiceCollection x)
+        public static void ApplyMelnorenJson(this IServiceCollection services)
         {
             JsonConvert.DefaultSettings = () => UseMelnorenJson(new JsonSerializerSettings());
         }

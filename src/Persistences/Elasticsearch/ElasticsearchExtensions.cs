@@ -27,7 +27,7 @@ internal static class ElasticsearchExtensions
             services.AddSingleton<ElasticsearchOptions>(elastic);
             // The client is created lazily on first resolution, so a malformed url throws then
             // rather than at startup.
-            services.AddSingleton<IElasticClient>(option =>
+            services.AddSingleton<IElasticClient>(provider =>
             {
                 var settings = new ConnectionSettings(new Uri(elastic.Url))
                     .BasicAuthentication(elastic.Username, elastic.Password);

@@ -27,7 +27,7 @@ internal static class OpenSearchExtensions
             services.AddSingleton<OpenSearchOptions>(opensearch);
             // The client is created lazily on first resolution, so a malformed url throws then
             // rather than at startup.
-            services.AddSingleton<IOpenSearchClient>(option =>
+            services.AddSingleton<IOpenSearchClient>(provider =>
             {
                 var settings = new global::OpenSearch.Client.ConnectionSettings(new Uri(opensearch.Url))
                     .BasicAuthentication(opensearch.Username, opensearch.Password);

@@ -33,8 +33,7 @@ internal static class RedisExtensions
             // itself.
             services.AddSingleton<AsyncLazy<IConnectionMultiplexer>>(provider => new AsyncLazy<IConnectionMultiplexer>(async () =>
             {
-                var multiplexer = await ConnectionMultiplexer.ConnectAsync(redis.Url, options => options.AbortOnConnectFail = false, (TextWriter?)null);
-                return multiplexer;
+                return await ConnectionMultiplexer.ConnectAsync(redis.Url, options => options.AbortOnConnectFail = false);
             }));
 
             services.AddHealthChecks()

@@ -54,7 +54,7 @@ public static class JsonExtensions
     /// Sets the JsonConvert static defaults, which also apply to the nested SerializeObject calls
     /// inside the converters.
     /// </summary>
-    public static void UseMelnorenJson(this IServiceCollection c)
+    public static void UseMelnorenJson(this IServiceCollection services)
     {
         JsonConvert.DefaultSettings = () => new JsonSerializerSettings().UseMelnorenJson();
     }

@@ -27,7 +27,7 @@ internal class JsonFormFileConverter : JsonConverter<IFormFile>
         
         // The nested call uses JsonConvert.DefaultSettings, so property casing follows whatever
         // defaults are registered globally.
-        var javaScriptController = JsonConvert.SerializeObject(new AspNetCoreFile
+        var json = JsonConvert.SerializeObject(new AspNetCoreFile
         {
             Name = value.Name,
             ContentDisposition = value.ContentDisposition,
@@ -36,7 +36,7 @@ internal class JsonFormFileConverter : JsonConverter<IFormFile>
             Length = value.Length
         });
 
-        writer.WriteRawValue(javaScriptController);
+        writer.WriteRawValue(json);
     }
     
     /// <summary>

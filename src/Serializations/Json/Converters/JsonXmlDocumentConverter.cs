@@ -24,8 +24,8 @@ internal class JsonXmlDocumentConverter : JsonConverter<XmlDocument>
         
         // The XML is emitted as a single JSON string literal, with quotes and escaping handled by
         // SerializeObject.
-        var javaScriptController = JsonConvert.SerializeObject(value.InnerXml);
+        var json = JsonConvert.SerializeObject(value.InnerXml);
 
-        writer.WriteRawValue(javaScriptController);
+        writer.WriteRawValue(json);
     }
 }
