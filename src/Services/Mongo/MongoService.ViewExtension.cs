@@ -64,12 +64,11 @@ namespace Melnoren.Services.Mongo
             // ISortExpression is rejected.
             if (this.CreateSortExpression() is not MongoSortExpression<TEntity> sort)
             {
-                throw new CaughtableException(message: "");
+                throw new CaughtableException(MSG_SORT);
             }
             var mappingAggregate = this.CreateEntityAggregate(this.GetFilterExpression(value), sort.GetSortDefinition());
             // When several records match, the default sort decides which one is returned.
-            var mapping = await this.ConvertToViewAggreagate(mappingAggregate).FirstOrDefaultAsync(token);
-            return mapping;
+            return await this.ConvertToViewAggreagate(mappingAggregate).FirstOrDefaultAsync(token);
         }
         /// <summary>
         /// Get records
@@ -81,11 +80,10 @@ namespace Melnoren.Services.Mongo
             sort = sort ?? CreateSortExpression();
             if (sort is not MongoSortExpression<TEntity> mongoSort)
             {
-                throw new CaughtableException(message: "");
+                throw new CaughtableException(MSG_SORT);
             }
             var mappingAggregate = this.CreateEntityAggregate(filter, mongoSort.GetSortDefinition());
-            var mappings = await this.ConvertToViewAggreagate(mappingAggregate).ToListAsync(token);
-            return mappings;
+            return await this.ConvertToViewAggreagate(mappingAggregate).ToListAsync(token);
         }
         /// <summary>
         /// Stream records
@@ -101,7 +99,7 @@ namespace Melnoren.Services.Mongo
             sort = sort ?? CreateSortExpression();
             if (sort is not MongoSortExpression<TEntity> mongoSort)
             {
-                throw new CaughtableException(message: "");
+                throw new CaughtableException(MSG_SORT);
             }
             var mappingAggregate = this.CreateEntityAggregate(filter, mongoSort.GetSortDefinition());
             // The cursor is disposed when enumeration finishes or the consumer stops early. The
@@ -123,7 +121,7 @@ namespace Melnoren.Services.Mongo
             sort = sort ?? CreateSortExpression();
             if (sort is not MongoSortExpression<TEntity> sortExpression)
             {
-                throw new CaughtableException(message: "");
+                throw new CaughtableException(MSG_SORT);
             }
             // Search text is normalized before matching, and null becomes empty. Empty text adds
             // no extra condition.
@@ -142,8 +140,7 @@ namespace Melnoren.Services.Mongo
             // Pages are 1-based: page 3 with quantity 20 skips 40 and takes 20. Page 0 or 1 skips
             // nothing. A quantity of zero or less means pages of 10, for skipping and taking alike.
             quantity = quantity <= 0 ? 10 : quantity;
-            var models = await this.ConvertToViewAggreagate(mappingAggregate.Skip((Math.Max(0, page - 1) * quantity)).Limit(quantity)).ToListAsync(token);
-            result.Models = models;
+            result.Models = await this.ConvertToViewAggreagate(mappingAggregate.Skip((Math.Max(0, page - 1) * quantity)).Limit(quantity)).ToListAsync(token);
             return result;
         }
 
@@ -155,7 +152,7 @@ namespace Melnoren.Services.Mongo
             }
             if (sort is not MongoSortExpression<TEntity> sortExpression)
             {
-                throw new CaughtableException(message: "");
+                throw new CaughtableException(MSG_SORT);
             }
             var mappingAggregate = this.CreateEntityAggregate(filter, sortExpression.GetSortDefinition());
             var result = new FetchResult<TView>()
@@ -164,8 +161,7 @@ namespace Melnoren.Services.Mongo
             };
             // Same 1-based paging as the search variant: page 2 with quantity 15 skips 15.
             quantity = quantity <= 0 ? 10 : quantity;
-            var models = await this.ConvertToViewAggreagate(mappingAggregate.Skip((Math.Max(0, page - 1) * quantity)).Limit(quantity)).ToListAsync(token);
-            result.Models = models;
+            result.Models = await this.ConvertToViewAggreagate(mappingAggregate.Skip((Math.Max(0, page - 1) * quantity)).Limit(quantity)).ToListAsync(token);
             return result;
         }
 
@@ -175,7 +171,7 @@ namespace Melnoren.Services.Mongo
             sort = sort ?? CreateSortExpression();
             if (sort is not MongoSortExpression<TEntity> mongoSort)
             {
-                throw new CaughtableException(message: "");
+                throw new CaughtableException(MSG_SORT);
             }
             // Position is 1-based: position 1 skips nothing and position 3 skips 2.
             var mappingAggregate = CreateEntityAggregate(filter, mongoSort.GetSortDefinition()).Skip(position - 1);

@@ -314,12 +314,12 @@ namespace Melnoren.Services.Mongo.Repositories
             await _collection.DeleteManyAsync(filter, token);
 
         /// <summary>
-        /// When spare is true, the index is sparse and leaves out documents that lack the indexed
+        /// When sparse is true, the index is sparse and leaves out documents that lack the indexed
         /// fields.
         /// </summary>
-        public async Task CreateIndex(string name, IndexKeysDefinition<T> definition, bool spare = false, CancellationToken token = default)
+        public async Task CreateIndex(string name, IndexKeysDefinition<T> definition, bool sparse = false, CancellationToken token = default)
         {
-            var option = new CreateIndexOptions { Name = name, Sparse = spare };
+            var option = new CreateIndexOptions { Name = name, Sparse = sparse };
             var model = new CreateIndexModel<T>(definition, option);
             await _collection.Indexes.CreateOneAsync(model, cancellationToken: token);
         }
@@ -350,9 +350,9 @@ namespace Melnoren.Services.Mongo.Repositories
         {
             var models = new List<CreateIndexModel<T>>();
 
-            foreach (var (name, definition, spare) in definitions)
+            foreach (var (name, definition, sparse) in definitions)
             {
-                var option = new CreateIndexOptions { Name = name, Sparse = spare };
+                var option = new CreateIndexOptions { Name = name, Sparse = sparse };
                 var model = new CreateIndexModel<T>(definition, option);
                 models.Add(model);
             }

@@ -81,12 +81,12 @@ public interface IMongoRepository<T> where T : IEntity
     Task DeleteMany(Expression<System.Func<T, bool>> filter, CancellationToken token = default);
     Task DeleteMany(FilterDefinition<T> filter, CancellationToken token = default);
     /// <summary>
-    /// The spare flag defaults to false.
+    /// The sparse flag defaults to false.
     /// </summary>
-    Task CreateIndex(string name, IndexKeysDefinition<T> definition, bool spare = false, CancellationToken token = default);
+    Task CreateIndex(string name, IndexKeysDefinition<T> definition, bool sparse = false, CancellationToken token = default);
     /// <summary>
-    /// The first overload takes name and keys only; the second adds the spare flag for each index.
+    /// The first overload takes name and keys only; the second adds the sparse flag for each index.
     /// </summary>
     Task CreateIndexes(List<(string name, IndexKeysDefinition<T> definition)> definitions, CancellationToken token = default);
-    Task CreateIndexes(List<(string name, IndexKeysDefinition<T> definition, bool spare)> definitions, CancellationToken token = default);
+    Task CreateIndexes(List<(string name, IndexKeysDefinition<T> definition, bool sparse)> definitions, CancellationToken token = default);
 }
