@@ -18,8 +18,8 @@ internal static class ConfigurationHelpers
     {
         get
         {
-            var f = new System.IO.FileInfo(System.Reflection.Assembly.GetEntryAssembly()!.Location);
-            return f.DirectoryName ?? string.Empty;
+            var file = new System.IO.FileInfo(System.Reflection.Assembly.GetEntryAssembly()!.Location);
+            return file.DirectoryName ?? string.Empty;
         }
     }
 

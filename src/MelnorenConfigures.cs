@@ -149,9 +149,9 @@ namespace Melnoren
             services.AddScheduler();
             services.AddEvents();
 
-            foreach (var def in AppDomain.CurrentDomain.GetAssemblies().SelectMany(x => x.DefinedTypes).Where(x => x.IsBasedOn(typeof(IInvocable)) && !x.IsAbstract))
+            foreach (var type in AppDomain.CurrentDomain.GetAssemblies().SelectMany(x => x.DefinedTypes).Where(x => x.IsBasedOn(typeof(IInvocable)) && !x.IsAbstract))
             {
-                services.AddTransient(def, (provider) => ActivatorUtilities.CreateInstance(provider, def)!);
+                services.AddTransient(type, (provider) => ActivatorUtilities.CreateInstance(provider, type)!);
             }
         }
 

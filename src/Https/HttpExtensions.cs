@@ -70,10 +70,10 @@ internal static class HttpExtensions
       Assembly? assembly = Assembly.GetEntryAssembly();
       if (assembly is null) return;
 
-      foreach (TypeInfo def in assembly.DefinedTypes.Where(x => x.IsBasedOn(typeof(MelnorenHttpClient)) && !x.IsAbstract).ToList())
+      foreach (TypeInfo type in assembly.DefinedTypes.Where(x => x.IsBasedOn(typeof(MelnorenHttpClient)) && !x.IsAbstract).ToList())
       {
          // Transient, with constructor arguments resolved from the container.
-         services.AddTransient(def, provider => ActivatorUtilities.CreateInstance(provider, def));
+         services.AddTransient(type, provider => ActivatorUtilities.CreateInstance(provider, type));
       }
    }
 
